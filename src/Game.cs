@@ -223,7 +223,7 @@ namespace Maneside
             // Keys are copied with ToList because entries are removed while looping. The window
             // handle leaves Own together with the actor.
             foreach (var id in Actors.Keys.ToList())
-                if (!want.ContainsKey(id)) { Actors[id].Dispose(); Own.Remove(Actors[id].Win?.Handle ?? IntPtr.Zero); Actors.Remove(id); }
+                if (!want.ContainsKey(id)) { Own.Remove(Actors[id].Win?.Handle ?? IntPtr.Zero); Actors[id].Dispose(); Actors.Remove(id); }
 
             // new arrivals are placed on the home monitor
             var home = HomeMon();
@@ -397,7 +397,7 @@ namespace Maneside
         {
             // Created lazily on the first update and registered in Own like the other program
             // windows.
-            if (toastWin == null) { toastWin = new LayerWindow(10, 10, topmost: true, activate: false, taskbar: false); Own.Add(toastWin.Handle); }
+            if (toastWin == null) { toastWin = new LayerWindow(10, 10, clickThrough: false, activatable: false, taskbar: false); Own.Add(toastWin.Handle); }
             toastT -= dt;
             if (toastT <= 0 && toasts.Count > 0)
             {
@@ -476,7 +476,7 @@ namespace Maneside
             if (LoggedIn) Net.Call("POST", "/lang", Net.NewDictionary("lang", Set.Lang), null);
         }
 
-        public void Do(string path, Dictionary<string, object> body, Action<Dictionary<string, object>> ok = null)
+        public void Do(string path, Dictionary<string, object> body = null, Action<Dictionary<string, object>> ok = null)
         {
             Net.Call("POST", path, body, (r, err) =>
             {
@@ -522,7 +522,7 @@ namespace Maneside
         {
             g = gm;
             // The window is not topmost; Update raises it once whenever it is shown again.
-            Win = new LayerWindow(10, 10, topmost: false, activate: false, taskbar: false) { Cursor = 32649 };   // IDC_HAND
+            Win = new LayerWindow(10, 10, clickThrough: false, activatable: false, taskbar: false) { Cursor = 32649 };   // IDC_HAND
             // Mouse positions are divided by Scale so that hit tests work in native pixels.
             Win.MouseDown += (x, y) => Click(x / g.Scale, y / g.Scale);
         }

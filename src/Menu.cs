@@ -221,8 +221,8 @@ namespace Maneside
                 NativeMethods.POINT p; NativeMethods.GetCursorPos(out p);
                 Win.Present(p.X - dragX, p.Y - dragY);
             }
-            errT -= dt;
             if (Error != null && errT <= 0) errT = 4;
+            errT -= dt;
             if (errT < 0 && Error != null) { Error = null; Dirty = true; }
             double now = Environment.TickCount / 1000.0;
             if (now > redrawAt) { redrawAt = now + 1.0; Dirty = true; }  // keeps sprite loops and timers live
