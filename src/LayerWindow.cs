@@ -476,7 +476,9 @@ namespace Maneside
             // be found and removed.
             byHandle.Remove(Handle);
             FreeDib();
-            DestroyHandle();
+            // Mono's X11 backend casts every window it destroys to a control's window and throws
+            // for a plain NativeWindow; the handle is then only released.
+            try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }
         }
     }
 }
