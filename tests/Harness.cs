@@ -106,8 +106,13 @@ namespace Maneside.Tests
         /// <summary>Ticks until no call is in flight and every callback has run.</summary>
         public static void Settle(Game g)
         {
-            Tick(g);
-            Pump(g, () => Net.Busy == 0 && Net.Ui.IsEmpty);
+            // Net lowers Busy just before it queues the callback, so the check is made twice,
+            // a tick apart, to catch a callback that sends the next call.
+            for (int i = 0; i < 2; i++)
+            {
+                Tick(g);
+                Pump(g, () => Net.Busy == 0 && Net.Ui.IsEmpty);
+            }
             Tick(g);
         }
 
