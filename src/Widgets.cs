@@ -141,11 +141,13 @@ namespace Maneside
             P.RoundRect(x + 1, top + 1, w - 2, y + h + 1 - top, 2, fill);
             P.HLine(x + 3, x + w - 4, top + 1, Col.Light(fill, 0.5f));
             int iw = icon != null ? 14 : 0;
-            string s = Fit(label ?? "", w - 6 - iw, active);
-            int cx = x + (w - iw - Font.Width(s, 1, active)) / 2;
+            // The active label is bold only where the bold one fits, as tabs are sized for plain text.
+            bool bold = active && Font.Width(label ?? "", 1, true) <= w - 6 - iw;
+            string s = Fit(label ?? "", w - 6 - iw, bold);
+            int cx = x + (w - iw - Font.Width(s, 1, bold)) / 2;
             int mid = top + (y + h - top) / 2;
             if (icon != null) Icons.Draw(P, icon, cx, mid - 5, 1, 0);
-            Font.Draw(P, s, cx + iw, mid - 3, active ? Palette.Ink : Palette.Muted, 1, active);
+            Font.Draw(P, s, cx + iw, mid - 3, active ? Palette.Ink : Palette.Muted, 1, bold);
             return Take(x, top, w, y + h - top);
         }
 
