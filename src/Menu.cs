@@ -284,6 +284,9 @@ namespace Maneside
             p.RoundRect(4, 56, W - 8, H - 60, 3, Palette.Ink);
             p.RoundRect(5, 57, W - 10, H - 62, 2, Palette.Paper);
 
+            // While a dialog is open the page gets no press; the press is held back for the dialog.
+            bool held = dlg != null && u.Clicked;
+            if (held) u.Clicked = false;
             // Page drawing is wrapped so that an exception, for example from missing or malformed
             // server data, is logged and the dialog and Finish still run for this frame.
             try
@@ -299,8 +302,8 @@ namespace Maneside
             }
             catch (Exception ex) { Game.Log(ex); }
 
-            // The dialog is drawn over the page after the page's own widgets have already handled
-            // this frame's click.
+            // The dialog is drawn over the page and handles the press held back from it.
+            if (held) u.Clicked = true;
             if (dlg != null) Dialog(p);
             Finish(p);
         }

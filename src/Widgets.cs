@@ -116,6 +116,8 @@ namespace Maneside
             uint tc = !enabled ? Palette.Muted : Bright(fill) ? Palette.Ink : Palette.White;
             uint sh = !enabled || Bright(fill) ? 0u : Col.Dark(fill, 0.45f);
             int iw = icon != null ? 13 : 0;
+            // Bold only where the bold label fits, as callers size buttons for plain text.
+            bold = bold && Font.Width(label ?? "", 1, true) <= w - 8 - iw;
             string s = Fit(label ?? "", w - 8 - iw, bold);
             int tw = Font.Width(s, 1, bold);
             int cx = x + (w - iw - tw) / 2;

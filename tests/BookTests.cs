@@ -1,7 +1,7 @@
 /*
  * Jobs 7 and 8: the herd page (thumbnails, pump, muck out) and the studbook's sub-tabs with their
  * buttons: gene test, breeding with the foal calculator, taking off tack, listing on the market
- * and withdrawing, the rename and the dealer dialogs.
+ * and withdrawing, the rename and the dealer dialogs, which alone take a press over the page.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -75,6 +75,28 @@ namespace Maneside.Tests
             Assert.Null(Horse(g, JsonReader.GetLong(stallion, "id")));
             Assert.Equal(2, g.Horses.Count);
             Assert.True(JsonReader.GetLong(g.Player, "coins") > coins);
+        });
+
+        [Fact]
+        public void DialogButtonOverPageButtonRunsOnlyTheDialog() => H.Run(H.NewName(), g =>
+        {
+            var mare = g.Horses.First(h => JsonReader.GetLong(h, "sex") == 0 && JsonReader.GetFloat(h, "age") >= 3);
+            long id = JsonReader.GetLong(mare, "id");
+            g.Menu.OpenHorse((int)id); H.Settle(g);
+            g.Menu.TestGo(1, 5); H.Tick(g);
+            Press(g, 200, 252);                                  // Remove all
+            // The dealer dialog's Cancel lies over the page's auction button.
+            Press(g, 200, 278);
+            Press(g, 440, 248);
+            Assert.Null(H.Get<string>(g.Menu, "dlg"));
+            Assert.False(JsonReader.GetBool(Horse(g, id), "auction"));
+            // The rename dialog's Save lies over the market listing's withdraw button.
+            Press(g, 320, 224);
+            H.ClickMenu(g, 400, 140); H.Type(g.Menu.Win, "ina");
+            Press(g, 310, 241);
+            Assert.Null(H.Get<string>(g.Menu, "dlg"));
+            Assert.Equal(JsonReader.GetString(mare, "name") + "ina", JsonReader.GetString(Horse(g, id), "name"));
+            Assert.True(JsonReader.GetBool(Horse(g, id), "selling"));
         });
     }
 }
