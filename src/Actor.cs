@@ -157,7 +157,7 @@ namespace Maneside
             // Lying and rolling happen only without a saddle; a saddled horse falls through to the
             // later bands.
             if (r < 0.77 && Tack?.Saddle == null) { Act(Anim.Lie, 8 + (float)rnd.NextDouble() * 10); return; }
-            if (r < 0.80 && !foal || r < 0.81) { if (Tack?.Saddle == null) { Act(Anim.Roll, 2.4f); return; } }
+            if (r < (foal ? 0.81 : 0.80)) { if (Tack?.Saddle == null) { Act(Anim.Roll, 2.4f); return; } }
             // Moods above 0.45 trot to a random spot, and above 0.7 half of these are gallops.
             if (r < 0.86 && mood > 0.45f) { Walk(left + (float)rnd.NextDouble() * (right - left), mood > 0.7f && rnd.NextDouble() < 0.5 ? 3 : 2); return; }
             if (r < 0.90 && mood > 0.6f) { Act(rnd.NextDouble() < 0.5 ? Anim.Buck : Anim.Rear, 2.2f); return; }
@@ -189,12 +189,12 @@ namespace Maneside
                 Face = dx >= 0 ? 1 : -1;
                 var step = Speed * dt;
                 // Finishes on arrival or when the 30-second walk timeout ends; on timeout the
-                // horse stays where it is.
+                // horse stays where it is and stands.
                 if (Math.Abs(dx) <= step || StateT <= 0)
                 {
                     X = Math.Abs(dx) <= step ? targetX : X;
-                    // A water trip ends by facing the trough and drinking for 5 seconds.
-                    if (mode == 3) { Face = g.TroughX > X ? 1 : -1; Act(Anim.Drink, 5); }
+                    // An arriving water trip ends by facing the trough and drinking for 5 seconds.
+                    if (mode == 3 && Math.Abs(dx) <= step) { Face = g.TroughX > X ? 1 : -1; Act(Anim.Drink, 5); }
                     else { mode = 0; Pose = Anim.Stand; StateT = 0.6f + (float)rnd.NextDouble() * 1.5f; }
                 }
                 else X += Math.Sign(dx) * step;
@@ -247,7 +247,7 @@ namespace Maneside
                     Font.Draw(draw, nm, bx + 3, 4, Wild || Guest ? Palette.White : Palette.Ink);
                 }
                 // The heart rises 8 px per second as HeartT counts down from 1.5.
-                if (HeartT > 0) { int ry = 18 + (int)((1.5f - HeartT) * 8); Icons.Draw(draw, "heart", 68 + Face * 14 - 6, Math.Max(0, ry - 6)); }
+                if (HeartT > 0) { int ry = 18 - (int)((1.5f - HeartT) * 8); Icons.Draw(draw, "heart", 68 + Face * 14 - 6, Math.Max(0, ry - 6)); }
                 if (SayT > 0 && Say != null)
                 {
                     int w = Font.Width(Say, 1) + 8; int bx = 68 - w / 2;

@@ -208,7 +208,7 @@ namespace Maneside
 
         void ClearHerd()
         {
-            foreach (var a in Actors.Values) a.Dispose();
+            foreach (var a in Actors.Values) { Own.Remove(a.Win?.Handle ?? IntPtr.Zero); a.Dispose(); }
             Actors.Clear();
         }
 

@@ -30,15 +30,15 @@ namespace Maneside
             // True only for a boolean true; missing or non-bool values count as false.
             bool b(string k) => d.TryGetValue(k, out var v) && v is bool bb && bb;
             // Any non-null value other than a string or bool is converted as a number; sab, face
-            // and seed are then truncated to int.
-            float n(string k, float def) => d.TryGetValue(k, out var v) && v != null && !(v is string) && !(v is bool) ? Convert.ToSingle(v) : def;
+            // and seed are then truncated to int, the others narrowed to float.
+            double n(string k, double def) => d.TryGetValue(k, out var v) && v != null && !(v is string) && !(v is bool) ? Convert.ToDouble(v) : def;
             l.Body = c("body", l.Body); l.Mane = c("mane", l.Mane); l.Points = c("points", l.Points);
             l.Eye = c("eye", l.Eye); l.Muzzle = c("muzzle", l.Muzzle);
             l.Dun = b("dun"); l.Sooty = b("sooty"); l.Roan = b("roan"); l.Tob = b("tob"); l.Feather = b("feather");
-            l.Sabino = (int)n("sab", 0); l.Face = (int)n("face", 0); l.Grey = n("grey", 0);
+            l.Sabino = (int)n("sab", 0); l.Face = (int)n("face", 0); l.Grey = (float)n("grey", 0);
             if (d.TryGetValue("lp", out var lp) && lp is string ls) l.LegPattern = ls;
             if (d.TryGetValue("type", out var ty) && ty is string ts) l.Type = ts;
-            l.Size = n("size", 0.55f); l.Build = n("build", 0.45f); l.ManeLen = n("maneLen", 0.5f);
+            l.Size = (float)n("size", 0.55f); l.Build = (float)n("build", 0.45f); l.ManeLen = (float)n("maneLen", 0.5f);
             l.Seed = (int)n("seed", 1);
             // Leg values are read only from a list of exactly four entries; otherwise all four
             // stay 0.

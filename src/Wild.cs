@@ -137,7 +137,7 @@ namespace Maneside
             if (JsonReader.GetLong(JsonReader.GetDictionary(g.Player, "stock"), "lasso") <= 0)
             { g.Toast(Localization.Pick("Du brauchst ein Lasso – gibt es im Laden unter „Hof“.",
                 "You need a lasso – buy one in the shop under “Yard”.")); return; }
-            stage = 1; hits = 0; miss = 0; ring = 0; nerv = 0; trust = 0;
+            stage = 1; hits = 0; miss = 0; ring = 0; ringV = 1.2f; nerv = 0; trust = 0;
             msg = Localization.Pick("Wirf das Lasso, wenn der Ring im grünen Bereich ist! (Leertaste)",
                 "Throw the lasso when the ring is in the green zone! (Space)");
             msgT = 99;
@@ -158,7 +158,7 @@ namespace Maneside
             float c = (float)(Math.Sin(ring) * 0.5 + 0.5);           // 0..1 position of the ring
             float dist = Math.Abs(c - 0.5f);
             float zone = 0.12f - hits * 0.02f;                       // gets pickier
-            // Each hit speeds up the ring by 0.5, so later throws are also faster.
+            // Each hit speeds up the ring by 0.5, so later throws of this game are also faster.
             if (dist < zone) { hits++; ringV += 0.5f;
                 msg = hits >= 3 ? Localization.Pick("Gefangen! Jetzt Vertrauen aufbauen.", "Caught! Now build trust.")
                                 : Localization.Pick("Treffer! Noch " + (3 - hits) + ".", "Hit! " + (3 - hits) + " more."); }
@@ -211,9 +211,10 @@ namespace Maneside
             u.Panel(0, 0, W, H, Palette.Paper, 0);
             p.RoundRect(1, 1, W - 2, 22, 2, Palette.Red);
             Font.Draw(p, Localization.Pick("Wildpferd zähmen", "Tame the wild horse"), 8, 7, Palette.White, 1, true, Col.Dark(Palette.Red, 0.4f));
-            // Closing the window sets stage back to 0, so the horse resumes galloping and can be
-            // clicked again. The return skips presenting this frame.
-            if (u.Close(W - 18, 5)) { stage = 0; win.Hide(); return; }
+            // Closing during the throws or the trust phase sets stage back to 0, so the horse
+            // resumes galloping and can be clicked again. After a flight, or once the tame request
+            // is sent, it removes the horse instead. The return skips presenting this frame.
+            if (u.Close(W - 18, 5)) { if (stage < 3) stage = 0; else Gone(stage == 3); win.Hide(); return; }
 
             if (a != null)
             {

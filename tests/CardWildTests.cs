@@ -130,6 +130,14 @@ namespace Maneside.Tests
             Assert.False(Win(g).Visible);
             H.Api("POST", "/buy", Net.NewDictionary("item", "lasso"), Net.Token); Poll(g);
             H.Click(w.Win, 200, 200);
+            // Closing during the throws returns the horse to its run; a new click starts them
+            // afresh, the ring at its first speed.
+            Throw(g, 0); Throw(g, (float)Math.PI / 2);
+            Tap(g, Win(g), 247, 10);
+            Assert.Equal(0, Stage(g));
+            Assert.False(Win(g).Visible);
+            H.Click(w.Win, 200, 200);
+            Assert.Equal((1, 0, 0, 1.2f), (Stage(g), H.Get<int>(g.Wild, "hits"), H.Get<int>(g.Wild, "miss"), H.Get<float>(g.Wild, "ringV")));
             for (int i = 0; i < 3; i++) Throw(g, 0);
             // Soft talk raises trust; sugar with pinned ears stresses the horse into flight.
             Tap(g, Win(g), 150, 156);
@@ -138,20 +146,22 @@ namespace Maneside.Tests
             for (int i = 0; i < 3; i++) Sugar(g, false);
             H.Tick(g);
             Assert.Equal(4, Stage(g));
-            // Closing returns the horse to its run; a new click starts the throws afresh.
-            Tap(g, Win(g), 247, 10);
-            Assert.Equal(0, Stage(g));
+            // Closing after the flight removes the horse and reports it.
+            Tap(g, Win(g), 247, 10); H.Settle(g);
+            Assert.Null(H.Get<Actor>(g.Wild, "a"));
             Assert.False(Win(g).Visible);
+            Assert.Null(H.Api("GET", "/wild", null, Net.Token)["wild"]);
+            // Three misses on the next horse end in flight; "Too bad" removes it.
+            H.Call(g.Wild, "Spawn", Net.NewDictionary("id", "w0", "left", 60), 0.0);
+            w = H.Get<Actor>(g.Wild, "a");
             H.Click(w.Win, 200, 200);
             Throw(g, 0); Throw(g, (float)Math.PI / 2); Throw(g, (float)Math.PI / 2);
             Assert.Equal(1, Stage(g));
             Throw(g, (float)Math.PI / 2);
             Assert.Equal(4, Stage(g));
-            // "Too bad" removes the horse and reports the flight.
             Tap(g, Win(g), 80, 150); H.Settle(g);
             Assert.Null(H.Get<Actor>(g.Wild, "a"));
             Assert.False(Win(g).Visible);
-            Assert.Null(H.Api("GET", "/wild", null, Net.Token)["wild"]);
         });
     }
 }

@@ -67,6 +67,14 @@ namespace Maneside.Tests
             H.Tick(g); H.Tick(g);
             Assert.Equal(Anim.Trot, foal.Pose);
             Assert.True(foal.X < home.Work.Right - 300 && foal.Face == -1);
+            // A water trip drinks at the trough; one that times out on the way only stops.
+            var mare = all.First(a => a.Age >= 3 && a != dam);
+            foreach (var (x, pose) in new[] { (g.TroughX + 300, Anim.Stand), (g.TroughX - 22 * g.Scale, Anim.Drink) })
+            {
+                mare.X = x; mare.Walk(g.TroughX - 22 * g.Scale, 1); H.Set(mare, "mode", 3); mare.StateT = 0;
+                H.Tick(g);
+                Assert.Equal(pose, mare.Pose);
+            }
             // Hover marks it, a click opens its card.
             H.Send(foal.Win, 0x0200, 200, 200); Assert.True(foal.Hover);
             H.Send(foal.Win, 0x02A3, 0, 0); Assert.False(foal.Hover);
