@@ -80,7 +80,7 @@ namespace Maneside
         Dictionary<string, object> dlgData;
         /// <summary>
         /// Foal colour odds from POST /odds for the current mare and breedPick; cleared whenever
-        /// another stallion is chosen.
+        /// another stallion or another horse is chosen.
         /// </summary>
         List<Dictionary<string, object>> odds;
         /// <summary>
@@ -200,10 +200,10 @@ namespace Maneside
         public void Hide() { Win.Hide(); dlg = null; }
         public void Toggle() { if (Win.Visible) Hide(); else Show(); }
         /// <summary>
-        /// Opens the studbook Overview sub-tab for the given horse id; Book falls back to the first
-        /// horse if that id is not in the herd.
+        /// Opens the studbook Overview sub-tab for the given horse id, closing any open dialog;
+        /// Book falls back to the first horse if that id is not in the herd.
         /// </summary>
-        public void OpenHorse(int id) { tab = 1; sub = 0; sel = id; scroll = 0; Show(); }
+        public void OpenHorse(int id) { tab = 1; sub = 0; sel = id; scroll = 0; dlg = null; Show(); }
 
         public bool Visible { get { return Win.Visible; } }
 
@@ -585,8 +585,9 @@ namespace Maneside
                     view.RoundRect(x + cw - tw - 5, y + 7, tw - 2, 10, 2, Palette.Gold);
                     Font.Draw(view, tag, x + cw - tw - 3, y + 7, Palette.Ink);
                 }
-                // Clicking a card opens the studbook Overview for that horse.
-                if (u.Area(x, y, cw, ch)) { tab = 1; sub = 0; sel = (int)JsonReader.GetLong(h, "id"); scroll = 0; }
+                // Clicking a card opens the studbook Overview for that horse; only a press inside
+                // the view counts, so rows scrolled out of it take none.
+                if (u.Cy >= 0 && u.Cy < gh && u.Area(x, y, cw, ch)) { tab = 1; sub = 0; sel = (int)JsonReader.GetLong(h, "id"); scroll = 0; }
             }
             // Restores the real pixmap and the input coordinates; everything drawn after this
             // point uses frame coordinates again.
@@ -646,7 +647,8 @@ namespace Maneside
 
             var horse = list.First(h => JsonReader.GetLong(h, "id") == sel);
             // Details are fetched again when they are missing, belong to a different horse, or are
-            // older than 30 seconds.
+            // older than 30 seconds. Another horse drops the last one's details and foal odds.
+            if (horseInfoId != sel) { horseInfo = null; odds = null; }
             if (horseInfo == null || horseInfoId != sel || Environment.TickCount / 1000.0 - infoAt > 30) LoadInfo(sel);
             int bx = 168, bw = W - bx - 10;
             Pasture(p, bx, 62, 200, 120);
@@ -1477,12 +1479,12 @@ namespace Maneside
             if (u.Button(x, y + 48, 120, 18, Localization.Pick("Abmelden", "Log out"), Palette.Red))
             {
                 // Log out: the server call's result is not awaited, the stored token is cleared,
-                // Player is set to null, and every actor is disposed before the dictionary is
-                // emptied.
+                // Player is set to null, and every actor leaves Own and is disposed before the
+                // dictionary is emptied.
                 Net.Call("POST", "/logout", null, null);
                 Net.SaveToken(null);
                 g.Player = null;
-                foreach (var a in g.Actors.Values) a.Dispose();
+                foreach (var a in g.Actors.Values) { g.Own.Remove(a.Win?.Handle ?? IntPtr.Zero); a.Dispose(); }
                 g.Actors.Clear();
                 Dirty = true;
             }

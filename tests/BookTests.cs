@@ -26,6 +26,10 @@ namespace Maneside.Tests
             Press(g, 200, 89);                                   // Muck out
             Assert.Equal(0, JsonReader.GetLong(g.Player, "poops"));
             Assert.Equal(poops, JsonReader.GetLong(JsonReader.GetDictionary(g.Player, "stock"), "manure"));
+            // With three rows, a press on the notes strip over the cut-off third row opens nothing.
+            g.Horses = Enumerable.Repeat(g.Horses, 3).SelectMany(l => l).ToList();
+            H.ClickMenu(g, 80, 390);
+            Assert.Equal(0, H.Get<int>(g.Menu, "tab"));
         });
 
         [Fact]
@@ -46,6 +50,11 @@ namespace Maneside.Tests
             Assert.Equal(JsonReader.GetLong(stallion, "id"), H.Get<int>(g.Menu, "breedPick"));
             Press(g, 460, 225);
             Assert.NotEmpty(H.Get<List<Dictionary<string, object>>>(g.Menu, "odds"));
+            // Another horse shows neither the mare's odds nor her details.
+            H.Set(g.Menu, "sel", (int)JsonReader.GetLong(stallion, "id")); g.Menu.Dirty = true; H.Tick(g);
+            Assert.Null(H.Get<List<Dictionary<string, object>>>(g.Menu, "odds"));
+            Assert.Null(H.Get<Dictionary<string, object>>(g.Menu, "horseInfo"));
+            H.Set(g.Menu, "sel", (int)id); H.Settle(g);
             Press(g, 200, 395);
             Assert.True(JsonReader.Has(Horse(g, id), "pregLeft"));
             // Trade: take off the tack (a new thumbnail, cached while the data stays), list on

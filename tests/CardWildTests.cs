@@ -50,11 +50,12 @@ namespace Maneside.Tests
             // The hooves button now waits; a click on it sends nothing.
             Tap(g, g.Card.Win, 100, 155); H.Settle(g);
             Assert.Equal(16, JsonReader.GetLong(g.Player, "careLeft"));
-            // More opens the horse in the studbook.
+            // More opens the horse in the studbook, closing a dialog left open for another horse.
+            H.Set(g.Menu, "dlg", "dealer");
             Tap(g, g.Card.Win, 170, 155);
             Assert.False(g.Card.Win.Visible);
             Assert.True(g.Menu.Visible);
-            Assert.Equal((1, 0, mare.Id), (H.Get<int>(g.Menu, "tab"), H.Get<int>(g.Menu, "sub"), H.Get<int>(g.Menu, "sel")));
+            Assert.Equal((1, 0, mare.Id, null), (H.Get<int>(g.Menu, "tab"), H.Get<int>(g.Menu, "sub"), H.Get<int>(g.Menu, "sel"), H.Get<string>(g.Menu, "dlg")));
         });
 
         [Fact]
