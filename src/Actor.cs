@@ -54,20 +54,20 @@ namespace Maneside
         /// The window is 140×112 art pixels times the scale; Update runs first so Data, Look and
         /// Tack exist before the first Render.
         /// </summary>
-        public Actor(Dictionary<string, object> d, int s, Random r) { rnd = r; Scale = s; Update(d); Win = new LayerWindow(140 * s, 112 * s, false, false, false) { Cursor = 32649 }; }
+        public Actor(Dictionary<string, object> d, int s, Random r) { rnd = r; Scale = s; Update(d); Win = new LayerWindow(140 * s, 112 * s, false, false, false) { Cursor = LayerWindow.Hand }; }
         public string Name => JsonReader.GetString(Data, "name");
         public Dictionary<string, object> Needs => JsonReader.GetDictionary(Data, "needs");
         /// <summary>
         /// The server mood of 0–100 becomes 0–1; without a needs record it defaults to 0.7.
         /// </summary>
-        public float Mood => Needs == null ? 0.7f : (float)JsonReader.GetFloat(Needs, "mood") / 100f;
+        public float Mood => Needs == null ? 0.7f : JsonReader.GetFloat(Needs, "mood") / 100f;
 
         public void Update(Dictionary<string, object> d)
         {
             Data = d;
             Id = (int)JsonReader.GetLong(d, "id");
             Look = Look.From(JsonReader.GetDictionary(d, "look"));
-            Age = (float)JsonReader.GetFloat(d, "age");
+            Age = JsonReader.GetFloat(d, "age");
             var tk = TackFrom(JsonReader.GetDictionary(d, "deco"));
             // Rebuilt frames are needed only when the tack differs, so the string keys are
             // compared instead of the objects.
@@ -121,7 +121,7 @@ namespace Maneside
             bool night = hr >= 22 || hr < 6;
             float mood = Mood;
             // With no needs record, thirst counts as 100, so the horse never heads for water.
-            float thirst = Needs != null ? (float)JsonReader.GetFloat(Needs, "thirst") : 100;
+            float thirst = Needs != null ? JsonReader.GetFloat(Needs, "thirst") : 100;
             bool foal = Age < 3;
 
             // foal: shadows its mother
@@ -185,7 +185,7 @@ namespace Maneside
             var m = Desk.MonAt(X, Y - 10); Y = m.Work.Bottom;
             if (mode == 1 || mode == 3)
             {
-                var dx = (float)targetX - X;
+                var dx = targetX - X;
                 Face = dx >= 0 ? 1 : -1;
                 var step = Speed * dt;
                 // Finishes on arrival or when the 30-second walk timeout ends; on timeout the

@@ -48,7 +48,7 @@ namespace Maneside
             // place above the horse, inside the screen it stands on
             var m = Desk.MonAt(a.X, a.Y - 10);
             // Centred on the horse, with its bottom edge 60×g.Scale above the feet.
-            int x = (int)(a.X) - W * g.Margin / 2, y = (int)(a.Y) - 60 * g.Scale - H * g.Margin;
+            int x = (int)a.X - W * g.Margin / 2, y = (int)a.Y - 60 * g.Scale - H * g.Margin;
             // Kept 4 px inside the work area horizontally; only the top edge is clamped
             // vertically.
             x = Math.Max(m.Work.Left + 4, Math.Min(m.Work.Right - W * g.Margin - 4, x));
@@ -85,7 +85,7 @@ namespace Maneside
             var needs = JsonReader.GetDictionary(h, "needs");
             int rowY = 46;
             // need bars
-            void DrawBar(string lab, string key, uint c, string ic) { var v = (float)JsonReader.GetFloat(needs, key) / 100f; u.Bar(8, rowY, 112, v, v < 0.25f ? Palette.Red : c, null, ic); Font.Draw(panel, lab, 126, rowY - 2, v < 0.25f ? Palette.Red : Palette.Muted); rowY += 12; }
+            void DrawBar(string lab, string key, uint c, string ic) { var v = JsonReader.GetFloat(needs, key) / 100f; u.Bar(8, rowY, 112, v, v < 0.25f ? Palette.Red : c, null, ic); Font.Draw(panel, lab, 126, rowY - 2, v < 0.25f ? Palette.Red : Palette.Muted); rowY += 12; }
             DrawBar(Localization.Pick("Hunger", "Food"), "hunger", Palette.Gold, "hay");
             DrawBar(Localization.Pick("Durst", "Water"), "thirst", Palette.Blue, "water");
             DrawBar(Localization.Pick("Sauber", "Clean"), "clean", Palette.Teal, "brush");
@@ -150,8 +150,8 @@ namespace Maneside
         public static string Age(float y)
         {
             // Age is truncated, not rounded: 0.75 becomes 9 months and 2.9 becomes 2 years.
-            if (y < 1) return Localization.Pick(((int)(y * 12) + " Monate"), ((int)(y * 12) + " months"));
-            return Localization.Pick(((int)y + " Jahre"), ((int)y + " years"));
+            if (y < 1) return Localization.Pick((int)(y * 12) + " Monate", (int)(y * 12) + " months");
+            return Localization.Pick((int)y + " Jahre", (int)y + " years");
         }
     }
 }

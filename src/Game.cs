@@ -522,7 +522,7 @@ namespace Maneside
         {
             g = gm;
             // The window is not topmost; Update raises it once whenever it is shown again.
-            Win = new LayerWindow(10, 10, clickThrough: false, activatable: false, taskbar: false) { Cursor = 32649 };   // IDC_HAND
+            Win = new LayerWindow(10, 10, clickThrough: false, activatable: false, taskbar: false) { Cursor = LayerWindow.Hand };
             // Mouse positions are divided by Scale so that hit tests work in native pixels.
             Win.MouseDown += (x, y) => Click(x / g.Scale, y / g.Scale);
         }

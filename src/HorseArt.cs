@@ -218,7 +218,7 @@ namespace Maneside
                     // w = sin(min(1, 1.6t)·π) peaks at t ≈ 0.31 and is back to 0 from t = 0.625
                     // on. A positive tilt about a pivot ahead of the centre raises the
                     // hindquarters while the hind legs kick backward.
-                    float w = (float)Math.Max(0, S(Math.Min(1f, t * 1.6f) * (float)Math.PI));
+                    float w = Math.Max(0, S(Math.Min(1f, t * 1.6f) * (float)Math.PI));
                     p.Tilt = 0.32f * w; p.PivX = 9f;
                     p.Neck = -0.5f + 0.9f * w; p.Head = 1.5f;
                     for (int i = 2; i < 4; i++) { p.UpperAngles[i] = -0.28f - 1.5f * w; p.LowerAngles[i] = 0.30f - 0.3f * w; }
@@ -237,7 +237,7 @@ namespace Maneside
                 case Anim.HeadToss:
                 {
                     // Same half-sine shape as Buck, compressed into t in [0, 0.4].
-                    float w = (float)Math.Max(0, S(Math.Min(1f, t * 2.5f) * (float)Math.PI));
+                    float w = Math.Max(0, S(Math.Min(1f, t * 2.5f) * (float)Math.PI));
                     p.Neck = -1.0f - 0.3f * w; p.Head = 1.15f - 0.8f * w; p.Ear = -0.4f * w; break;
                 }
                 case Anim.Nuzzle:
@@ -515,7 +515,7 @@ namespace Maneside
                     float sway = S(t * 2.2f + i * 0.9f) * 0.35f;
                     // Strand direction is mostly +y (hanging down) with a backward lean and a
                     // per-strand sway phase i·0.9, normalised before use.
-                    Vec2 dir = new Vec2(-side.X * 0.35f - 0.25f + sway * 0.3f, (1f));
+                    Vec2 dir = new Vec2(-side.X * 0.35f - 0.25f + sway * 0.3f, 1f);
                     float dl = (float)Math.Sqrt(dir.X * dir.X + dir.Y * dir.Y);
                     dir = dir * (1f / dl);
                     // Length varies per strand from 75% to 125% by seeded hash, and drops to 70%
@@ -872,7 +872,7 @@ namespace Maneside
             float pad = top - 1.4f * L + (float)(Math.Pow(Math.Abs(f - 0.45f) * 2, 2.2) * -2.2f * L)
                         - (f < 0.15f ? (0.15f - f) * 10f * L : 0f); // cantle
             // Western adds a horn that climbs 18·Scale per unit of f over the last 15%.
-            if (style == "western" && f > 0.85f) pad -= (f - 0.85f) * (18f) * L; // horn
+            if (style == "western" && f > 0.85f) pad -= (f - 0.85f) * 18f * L; // horn
             float hal = top + (style == "western" ? 2.8f : 1.2f) * L;
             // Pixels between the two edges hit. Non-racing styles add a flap rectangle below the
             // back that reaches 0.30 of the half-height below centre, or 0.55 for western.
@@ -940,7 +940,7 @@ namespace Maneside
             if (rg == PartKind.Ear || rg == PartKind.EarFar) return Greyed(Col.Mix(body, pts, 0.35f), grey, px, py, lk);
             // nx is about −1 at the rump end of the barrel and +1 at the chest end; ny is 0 at the
             // top of the back and 1 at the belly line. Patterns threshold on these values.
-            float nx = x / (r.RadiusX), ny = (y - (r.CenterY - r.RadiusY)) / (2 * r.RadiusY);
+            float nx = x / r.RadiusX, ny = (y - (r.CenterY - r.RadiusY)) / (2 * r.RadiusY);
             // The head blends toward the muzzle colour from t 0.72, reaching 0.62 at t = 1. Dun
             // darkens the head by 12%.
             if (rg == PartKind.Head) { c = Col.Mix(body, lk.Muzzle, Math.Max(0, (t - 0.72f) * 2.2f)); if (lk.Dun) c = Col.Dark(c, 0.12f); }
@@ -959,7 +959,7 @@ namespace Maneside
             // Roan: three quarters of pixels pass the hash-bit test and 55% of those pass the
             // second hash, so about 41% mix 65% toward white. Both hashes are keyed to pixel
             // position rather than rig coordinates.
-            if (lk.Roan && rg != PartKind.Head && (Hash(px, py, lk.Seed) & 3) != 0 && H01(px, py, lk.Seed + 9) < (0.55f)) c = Col.Mix(c, 0xFFF0ECE6u, 0.65f);
+            if (lk.Roan && rg != PartKind.Head && (Hash(px, py, lk.Seed) & 3) != 0 && H01(px, py, lk.Seed + 9) < 0.55f) c = Col.Mix(c, 0xFFF0ECE6u, 0.65f);
             // sabino white rising from below
             if (lk.Sabino > 0 && rg != PartKind.Head) { float n = Noise(px * 0.35f, py * 0.35f, lk.Seed + 3); if (ny + n * 0.35f > (lk.Sabino == 2 ? 0.55f : 0.85f)) c = 0xFFF1EDE6; }
             // tobiano

@@ -93,7 +93,7 @@ namespace Maneside
             var cp = new CreateParams
             {
                 Caption = "Maneside",
-                Style = unchecked((int)0x80000000) | (taskbar ? (int)0x000A0000 : 0),  // taskbar: +WS_SYSMENU|WS_MINIMIZEBOX
+                Style = unchecked((int)0x80000000) | (taskbar ? 0x000A0000 : 0),  // taskbar: +WS_SYSMENU|WS_MINIMIZEBOX
                 ExStyle = 0x00080000 | (taskbar ? 0x00040000 /*APPWINDOW*/ : 0x00000080) | 0x8 | (activatable ? 0 : 0x08000000) | (clickThrough ? 0x20 : 0),
                 X = -32000, Y = -32000, Width = 1, Height = 1,
             };
@@ -450,7 +450,7 @@ namespace Maneside
                              MouseMove?.Invoke(x, y); return;
                 case 0x02A3: tracking = false; MouseLeave?.Invoke(); return;
                 // The wheel delta is the signed high word of wParam.
-                case 0x020A: Wheel?.Invoke((int)(short)(((long)m.WParam >> 16) & 0xFFFF)); return;
+                case 0x020A: Wheel?.Invoke((short)(((long)m.WParam >> 16) & 0xFFFF)); return;
                 case 0x0100: KeyDown?.Invoke((int)(long)m.WParam); return;
                 case 0x0102: Char?.Invoke((char)(long)m.WParam); return;
                 case 0x0006: // WM_ACTIVATE

@@ -982,7 +982,7 @@ namespace Maneside
                 // oy down by 17 px, so positions stay consistent while scrolling.
                 if (oy > y && oy < H - 24)
                 {
-                    Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), sxx, oy - 1, 1, (uint)Col.Hex(JsonReader.GetString(d, "color")));
+                    Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), sxx, oy - 1, 1, Col.Hex(JsonReader.GetString(d, "color")));
                     // Clicking a stored item equips it on this horse; only the item id is sent, no
                     // slot.
                     if (u.Button(sxx + 14, oy, w - (sxx - x) - 16, 15, Cut((Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) + " ×" + kv.Value, 28), Palette.Paper)) g.Do("/equip", Net.NewDictionary("horse", sel, "item", kv.Key));
@@ -1002,7 +1002,7 @@ namespace Maneside
         {
             // The flag is true when the horse has no tack dictionary or an empty one, and trading
             // only continues in that case.
-            bool dressed = JsonReader.GetDictionary(h, "deco") == null || ((Dictionary<string, object>)JsonReader.GetDictionary(h, "deco")).Count == 0;
+            bool dressed = JsonReader.GetDictionary(h, "deco") == null || JsonReader.GetDictionary(h, "deco").Count == 0;
             if (!dressed)
             {
                 Font.Wrap(p, Localization.Pick("Zum Verkaufen, Versteigern oder Tauschen muss das Pferd erst alle Ausrüstung ablegen.", "To sell, auction or trade, the horse must first take off all tack."), x, y, w, Palette.Red, 1, true);
@@ -1111,7 +1111,7 @@ namespace Maneside
                     if (ix > 84 && ix < H - 30)
                     {
                         u.Panel(tx, ix, w0 / 2 - 4, 26, Palette.Paper);
-                        Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), tx + 6, ix + 7, 1, (uint)Col.Hex(JsonReader.GetString(d, "color")));
+                        Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), tx + 6, ix + 7, 1, Col.Hex(JsonReader.GetString(d, "color")));
                         Font.Draw(p, Cut(Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de"), 24), tx + 22, ix + 9, Palette.Ink);
                         if (u.Button(tx + w0 / 2 - 76, ix + 4, 68, 18, kv.Value + "", Palette.Green, true, "shoe")) g.Do("/buy", Net.NewDictionary("item", kv.Key));
                     }
@@ -1164,7 +1164,7 @@ namespace Maneside
                     {
                         u.Panel(x, iy, w0, 22, Palette.Paper);
                         p.Rect(x + 2, iy + 3, 3, 16, Palette.Rar(JsonReader.GetString(d, "rar")));
-                        Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), x + 8, iy + 5, 1, (uint)Col.Hex(JsonReader.GetString(d, "color")));
+                        Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), x + 8, iy + 5, 1, Col.Hex(JsonReader.GetString(d, "color")));
                         Font.Draw(p, (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) + "  ×" + kv.Value, x + 24, iy + 6, Palette.Ink);
                         Font.Draw(p, Localization.PickText(Rarity(JsonReader.GetString(d, "rar"))), x + 280, iy + 6, Palette.Rar(JsonReader.GetString(d, "rar")), 1, true);
                         // Auctioning an item opens a dialog filled in with a start bid of 50 and
@@ -1238,7 +1238,7 @@ namespace Maneside
                     var horse = JsonReader.GetDictionary(o, "horse");
                     string line;
                     if (horse != null) { Pasture(p, x + 3, ly + 3, 110, 50); p.Draw(Thumb(horse, 110, 50), x + 3, ly + 3); line = SexS(horse) + " " + JsonReader.GetString(horse, "name") + " – " + Localization.PickText(JsonReader.GetDictionary(horse, "color")); }
-                    else { var d = JsonReader.GetDictionary(Game.TackDefs, JsonReader.GetString(o, "item")); Icons.Draw(p, d != null ? Icons.ForSlot(JsonReader.GetString(d, "slot")) : JsonReader.GetString(o, "item"), x + 24, ly + 10, 2, d != null ? (uint)Col.Hex(JsonReader.GetString(d, "color")) : 0); line = JsonReader.GetLong(o, "n") + "× " + (d != null ? (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) : JsonReader.GetString(o, "item")); if (d != null) p.Rect(x + 3, ly + 3, 3, 38, Palette.Rar(JsonReader.GetString(d, "rar"))); }
+                    else { var d = JsonReader.GetDictionary(Game.TackDefs, JsonReader.GetString(o, "item")); Icons.Draw(p, d != null ? Icons.ForSlot(JsonReader.GetString(d, "slot")) : JsonReader.GetString(o, "item"), x + 24, ly + 10, 2, d != null ? Col.Hex(JsonReader.GetString(d, "color")) : 0); line = JsonReader.GetLong(o, "n") + "× " + (d != null ? (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) : JsonReader.GetString(o, "item")); if (d != null) p.Rect(x + 3, ly + 3, 3, 38, Palette.Rar(JsonReader.GetString(d, "rar"))); }
                     Font.Draw(p, Cut(line, 44), x + 120, ly + 8, Palette.Ink, 1, true);
                     // Before the first bid the start price shows; after it, the amount, the bidder
                     // and the bid count.

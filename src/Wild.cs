@@ -196,7 +196,7 @@ namespace Maneside
             msg = Localization.Pick("Das Pferd vertraut dir …", "The horse trusts you …");
             // On a response, the server-given name is toasted and Gone(true) hides the window
             // without posting a flee.
-            g.Do("/wild/tame", Net.NewDictionary(new object[] { "id", id }), r =>
+            g.Do("/wild/tame", Net.NewDictionary("id", id), r =>
             {
                 g.Toast(Localization.Pick(JsonReader.GetString(r, "name") + " gehört jetzt zu deiner Herde!",
                     JsonReader.GetString(r, "name") + " is now part of your herd!"));
