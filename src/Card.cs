@@ -1,7 +1,7 @@
 /*
  * Shows a popup card for one horse as an immediate-mode panel, where each Draw rebuilds everything
  * and each Widgets call both draws a control and reports whether it was hit. Mouse events store
- * coordinates divided by g.Margin and set Dirty; a click runs Draw once with Clicked set so the
+ * coordinates divided by g.UiScale and set Dirty; a click runs Draw once with Clicked set so the
  * hit control acts, and Update redraws dirty cards on later ticks. Care actions animate the actor
  * locally, send the action to the server, and mark the card dirty when the reply arrives. Owned
  * horses are read from g.Horses by id, while guests use their own record.
@@ -19,7 +19,7 @@ namespace Maneside
         public bool Dirty;
         Actor a;                                // whose info we show
         /// <summary>
-        /// These are art pixels; the window is this size times g.Margin.
+        /// These are art pixels; the window is this size times g.UiScale.
         /// </summary>
         const int W = 212, H = 176;
         readonly Widgets u = new Widgets();
@@ -28,15 +28,15 @@ namespace Maneside
         public Card(Game gm)
         {
             g = gm;
-            Win = new LayerWindow(W * g.Margin, H * g.Margin, false, true, false);
-            Win.MouseMove += (x, y) => { u.Mx = x / g.Margin; u.My = y / g.Margin; Dirty = true; };
+            Win = new LayerWindow(W * g.UiScale, H * g.UiScale, false, true, false);
+            Win.MouseMove += (x, y) => { u.Mx = x / g.UiScale; u.My = y / g.UiScale; Dirty = true; };
             // Clicked is true only during this one Draw, so no other redraw can trigger a button.
-            Win.MouseDown += (x, y) => { u.Cx = x / g.Margin; u.Cy = y / g.Margin; u.Clicked = true; Draw(); u.Clicked = false; Dirty = true; };
+            Win.MouseDown += (x, y) => { u.Cx = x / g.UiScale; u.Cy = y / g.UiScale; u.Clicked = true; Draw(); u.Clicked = false; Dirty = true; };
             Win.MouseLeave += () => { u.Mx = -1; Dirty = true; };
             // Any loss of activation closes the card.
             Win.Deactivated += () => Hide();
         }
-        public void Rescale() => Win.Resize(W * g.Margin, H * g.Margin);
+        public void Rescale() => Win.Resize(W * g.UiScale, H * g.UiScale);
         public void Hide() { a = null; Win.Hide(); }
 
         public void Open(Actor ac)
@@ -48,10 +48,10 @@ namespace Maneside
             // place above the horse, inside the screen it stands on
             var m = Desk.MonAt(a.X, a.Y - 10);
             // Centred on the horse, with its bottom edge 60×g.Scale above the feet.
-            int x = (int)a.X - W * g.Margin / 2, y = (int)a.Y - 60 * g.Scale - H * g.Margin;
+            int x = (int)a.X - W * g.UiScale / 2, y = (int)a.Y - 60 * g.Scale - H * g.UiScale;
             // Kept 4 px inside the work area horizontally; only the top edge is clamped
             // vertically.
-            x = Math.Max(m.Work.Left + 4, Math.Min(m.Work.Right - W * g.Margin - 4, x));
+            x = Math.Max(m.Work.Left + 4, Math.Min(m.Work.Right - W * g.UiScale - 4, x));
             y = Math.Max(m.Work.Top + 4, y);
             Win.Present(x, y); Win.Show(); Win.Topmost();
             // Taking the foreground lets a later click elsewhere raise Deactivated and close the
@@ -144,7 +144,7 @@ namespace Maneside
             if (dump != null) { try { p.SavePng(System.IO.Path.Combine(dump, "card.png"), 2); } catch { } }
             // The panel is presented at the window's current position, so redraws do not move the
             // card.
-            Win.Clear(); Win.Blit(p, 0, 0, g.Margin); Win.Present(Win.X, Win.Y);
+            Win.Clear(); Win.Blit(p, 0, 0, g.UiScale); Win.Present(Win.X, Win.Y);
         }
 
         public static string Age(float y)

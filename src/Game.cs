@@ -45,7 +45,7 @@ namespace Maneside
         public Wild Wild;
 
         public int Scale = 3;
-        public int Margin = 2;                                      // rendered UI pixels per native pixel
+        public int UiScale = 2;                                      // rendered UI pixels per native pixel
         public readonly Random Rnd = new Random();
         /// <summary>
         /// Screen x of the trough centre, recomputed every tick from the home monitor; Yard uses it
@@ -147,12 +147,12 @@ namespace Maneside
         public void ComputeScale()
         {
             // Scale comes from the first scanned monitor, or 1080 when none was found. With 1080
-            // rows, 1080/400 = 2.7 rounds to 3 and Margin = max(2, 4/2) = 2. With 2160 rows, 5.4
-            // rounds to 5 and Margin = 3. A positive Scale in the settings overrides this.
+            // rows, 1080/400 = 2.7 rounds to 3 and UiScale = max(2, 4/2) = 2. With 2160 rows, 5.4
+            // rounds to 5 and UiScale = 3. A positive Scale in the settings overrides this.
             var p = Desk.Mons.Count > 0 ? Desk.Mons[0] : null;
             int h = p != null ? p.Bounds.Height : 1080;
             Scale = Set.Scale > 0 ? Set.Scale : Math.Max(2, (int)Math.Round(h / 400.0));
-            Margin = Math.Max(2, (Scale + 1) / 2);
+            UiScale = Math.Max(2, (Scale + 1) / 2);
         }
 
         public void Quit()
@@ -414,13 +414,13 @@ namespace Maneside
                 Icons.Draw(p, "horse", 6, 7, 1, 0);
                 Font.Wrap(p, s, 24, 8, w - 32, Palette.Ink, 1, true);
                 var mon = HomeMon();
-                // The toast is drawn at native size and scaled by Margin when blitted. It is
+                // The toast is drawn at native size and scaled by UiScale when blitted. It is
                 // placed 16 pixels in from the bottom-right corner of the home monitor's work
                 // area.
-                toastWin.Resize(w * Margin, p.H * Margin);
+                toastWin.Resize(w * UiScale, p.H * UiScale);
                 toastWin.Clear();
-                toastWin.Blit(p, 0, 0, Margin);
-                toastWin.Present(mon.Work.Right - w * Margin - 16, mon.Work.Bottom - p.H * Margin - 16);
+                toastWin.Blit(p, 0, 0, UiScale);
+                toastWin.Present(mon.Work.Right - w * UiScale - 16, mon.Work.Bottom - p.H * UiScale - 16);
                 toastWin.Show();
                 toastWin.Topmost();
                 // Each toast stays 5.5 seconds; queued toasts follow one after another.

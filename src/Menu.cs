@@ -6,7 +6,7 @@
  * dragged window and redraws when Dirty is set and at least once a second. Server data arrives
  * through Net.Call and g.Do callbacks that store dictionaries in fields and set Dirty; pages that
  * show server lists fetch again when their field is null or their timestamp is too old. The
- * logical frame is blitted scaled by g.Margin, so mouse coordinates are divided by the same
+ * logical frame is blitted scaled by g.UiScale, so mouse coordinates are divided by the same
  * factor.
  */
 using System;
@@ -20,7 +20,7 @@ namespace Maneside
     public sealed class Menu
     {
         /// <summary>
-        /// Logical frame size in unscaled pixels; the real window is W × g.Margin by H × g.Margin,
+        /// Logical frame size in unscaled pixels; the real window is W × g.UiScale by H × g.UiScale,
         /// and all layout and hit tests below use these logical units.
         /// </summary>
         public const int W = 620, H = 420;
@@ -112,15 +112,15 @@ namespace Maneside
         public Menu(Game gm)
         {
             g = gm;
-            Win = new LayerWindow(W * g.Margin, H * g.Margin, false, true, true);
-            // Window pixels are divided by g.Margin to get logical coordinates: with Margin 2, a
+            Win = new LayerWindow(W * g.UiScale, H * g.UiScale, false, true, true);
+            // Window pixels are divided by g.UiScale to get logical coordinates: with UiScale 2, a
             // cursor at (300, 80) becomes (150, 40).
-            Win.MouseMove += (x, y) => { u.Mx = x / g.Margin; u.My = y / g.Margin; Dirty = true; };
+            Win.MouseMove += (x, y) => { u.Mx = x / g.UiScale; u.My = y / g.UiScale; Dirty = true; };
             Win.MouseDown += (x, y) =>
             {
                 // The click position is stored and Draw runs immediately, so whichever widget
                 // contains (Cx, Cy) reacts during that pass.
-                u.Cx = x / g.Margin; u.Cy = y / g.Margin; u.Clicked = true;
+                u.Cx = x / g.UiScale; u.Cy = y / g.UiScale; u.Clicked = true;
                 // A press in the top 30 logical rows left of x 480 starts a window drag, which
                 // leaves the coin plaque and the close button at x 600 clickable. dragX and dragY
                 // keep the cursor's offset from the window's top-left corner.
@@ -170,9 +170,9 @@ namespace Maneside
 
         public void Rescale()
         {
-            // Resizes the window for a new g.Margin and drops every cached thumbnail, so each one
+            // Resizes the window for a new g.UiScale and drops every cached thumbnail, so each one
             // is rendered again on the next draw.
-            Win.Resize(W * g.Margin, H * g.Margin);
+            Win.Resize(W * g.UiScale, H * g.UiScale);
             thumbs.Clear();
             Dirty = true;
         }
@@ -181,12 +181,12 @@ namespace Maneside
         {
             // Centres the window on the home monitor's work area only when it is becoming visible;
             // an already shown window keeps its current, possibly dragged, position. Example: a
-            // work area at Left 0 that is 1920 wide, with Margin 2, gives x = (1920 - 1240) / 2 =
+            // work area at Left 0 that is 1920 wide, with UiScale 2, gives x = (1920 - 1240) / 2 =
             // 340.
             if (!Win.Visible)
             {
                 var m = g.HomeMon();
-                Win.Present(m.Work.Left + (m.Work.Width - W * g.Margin) / 2, m.Work.Top + (m.Work.Height - H * g.Margin) / 2);
+                Win.Present(m.Work.Left + (m.Work.Width - W * g.UiScale) / 2, m.Work.Top + (m.Work.Height - H * g.UiScale) / 2);
             }
             Dirty = true;
             // A frame is drawn before Win.Show, so the window does not appear with stale content.
@@ -310,7 +310,7 @@ namespace Maneside
 
         /// <summary>
         /// Adds the error banner and the busy indicator, then pushes the logical frame to the
-        /// window scaled by g.Margin.
+        /// window scaled by g.UiScale.
         /// </summary>
         void Finish(Pixmap p)
         {
@@ -335,10 +335,10 @@ namespace Maneside
             // The file name records the tab and the sub-tab, with tab 9 standing for the login
             // page; any error while saving is ignored.
             if (Dump != null) try { p.SavePng(Path.Combine(Dump, string.Format("menu_{0}_{1}.png", g.LoggedIn ? tab : 9, sub)), 2); } catch { }
-            // The window is cleared, the frame is scaled up by g.Margin, and the window is
+            // The window is cleared, the frame is scaled up by g.UiScale, and the window is
             // presented again at its current position.
             Win.Clear();
-            Win.Blit(p, 0, 0, g.Margin);
+            Win.Blit(p, 0, 0, g.UiScale);
             Win.Present(Win.X, Win.Y);
         }
 

@@ -30,14 +30,14 @@ namespace Maneside
         public Wild(Game gm)
         {
             g = gm; pollAt = 8;
-            // The window is the logical W×H scaled by g.Margin, and the mouse handlers divide by
-            // Margin so widgets work in logical pixels.
-            win = new LayerWindow(W * g.Margin, H * g.Margin, false, true, false);
+            // The window is the logical W×H scaled by g.UiScale, and the mouse handlers divide by
+            // UiScale so widgets work in logical pixels.
+            win = new LayerWindow(W * g.UiScale, H * g.UiScale, false, true, false);
             g.Own.Add(win.Handle);
-            win.MouseMove += (x, y) => { u.Mx = x / g.Margin; u.My = y / g.Margin; };
+            win.MouseMove += (x, y) => { u.Mx = x / g.UiScale; u.My = y / g.UiScale; };
             win.MouseDown += (x, y) =>
             {
-                u.Cx = x / g.Margin; u.Cy = y / g.Margin;
+                u.Cx = x / g.UiScale; u.Cy = y / g.UiScale;
                 // Clicked is true only during this one Draw, so each button hit test sees a
                 // mouse-down exactly once.
                 u.Clicked = true; Draw(); u.Clicked = false;
@@ -144,8 +144,8 @@ namespace Maneside
             gameStart = Environment.TickCount / 1000.0;
             var mo = g.HomeMon();
             // Centers the scaled window inside the work area.
-            win.Present(mo.Work.Left + (mo.Work.Width - W * g.Margin) / 2,
-                        mo.Work.Top + (mo.Work.Height - H * g.Margin) / 2);
+            win.Present(mo.Work.Left + (mo.Work.Width - W * g.UiScale) / 2,
+                        mo.Work.Top + (mo.Work.Height - H * g.UiScale) / 2);
             win.Show(); win.Topmost();
             NativeMethods.SetForegroundWindow(win.Handle);
         }
@@ -275,7 +275,7 @@ namespace Maneside
                 if (u.Button(10, 140, 140, 24, Localization.Pick("Schade …", "Too bad …"), Palette.WoodL, true, null, false)) Gone(false);
             }
             win.Clear();
-            win.Blit(p, 0, 0, g.Margin);
+            win.Blit(p, 0, 0, g.UiScale);
             // Redraws in place at the window's current position.
             win.Present(win.X, win.Y);
         }

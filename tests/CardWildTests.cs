@@ -18,16 +18,16 @@ namespace Maneside.Tests
             JsonReader.GetDictionary(JsonReader.GetList(St(tok), "horses").Single(h => JsonReader.GetLong(h, "id") == id), "needs");
         static void Poll(Game g) { H.Set(g, "pollAt", 0.0); H.Settle(g); }
 
-        /// <summary>A click at logical (x, y) of a window drawn at g.Margin.</summary>
-        static void Tap(Game g, LayerWindow w, int x, int y) => H.Click(w, x * g.Margin + g.Margin / 2, y * g.Margin + g.Margin / 2);
+        /// <summary>A click at logical (x, y) of a window drawn at g.UiScale.</summary>
+        static void Tap(Game g, LayerWindow w, int x, int y) => H.Click(w, x * g.UiScale + g.UiScale / 2, y * g.UiScale + g.UiScale / 2);
 
         /// <summary>The filled length of need bar `row` on the card (fill starts at x 23, 96 wide).</summary>
         static int Fill(Game g, int row)
         {
             using (var b = g.Card.Win.ToBitmap())
             {
-                int y = (48 + 12 * row) * g.Margin, c = b.GetPixel(23 * g.Margin, y).ToArgb(), n = 0;
-                while (n < 96 && b.GetPixel((23 + n) * g.Margin, y).ToArgb() == c) n++;
+                int y = (48 + 12 * row) * g.UiScale, c = b.GetPixel(23 * g.UiScale, y).ToArgb(), n = 0;
+                while (n < 96 && b.GetPixel((23 + n) * g.UiScale, y).ToArgb() == c) n++;
                 return n;
             }
         }

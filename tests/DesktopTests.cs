@@ -222,7 +222,7 @@ namespace Maneside.Tests
         [Fact]
         public void ScaleFollowsMonitorHeightUnlessSet() => H.Run(null, g =>
         {
-            Assert.Equal((4, 2), (g.Scale, g.Margin));
+            Assert.Equal((4, 2), (g.Scale, g.UiScale));
             g.Set.Scale = 0;
             var mons = Desk.Mons;
             try
@@ -231,7 +231,7 @@ namespace Maneside.Tests
                 {
                     Desk.Mons = new List<Monitor> { new Monitor { Bounds = new Rectangle(0, 0, 1920, h) } };
                     g.ComputeScale();
-                    Assert.Equal((s, m), (g.Scale, g.Margin));
+                    Assert.Equal((s, m), (g.Scale, g.UiScale));
                 }
             }
             finally { Desk.Mons = mons; }

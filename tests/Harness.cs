@@ -130,8 +130,8 @@ namespace Maneside.Tests
             Send(w, 0x0202, x, y);
         }
 
-        /// <summary>A click at logical menu coordinates, scaled by Margin as the window is.</summary>
-        public static void ClickMenu(Game g, int x, int y) => Click(g.Menu.Win, x * g.Margin + g.Margin / 2, y * g.Margin + g.Margin / 2);
+        /// <summary>A click at logical menu coordinates, scaled by UiScale as the window is.</summary>
+        public static void ClickMenu(Game g, int x, int y) => Click(g.Menu.Win, x * g.UiScale + g.UiScale / 2, y * g.UiScale + g.UiScale / 2);
 
         /// <summary>Types the text into the focused field, one WM_CHAR per character.</summary>
         public static void Type(LayerWindow w, string text)
