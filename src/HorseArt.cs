@@ -48,8 +48,8 @@ namespace Maneside
         /// <summary>
         /// Float shorthands for Math.Sin and Math.Cos; every angle in this class is in radians.
         /// </summary>
-        static float S(float x) => (float)Math.Sin(x);
-        static float Cc(float x) => (float)Math.Cos(x);
+        static float Sin(float x) => (float)Math.Sin(x);
+        static float Cos(float x) => (float)Math.Cos(x);
 
         // ------------------------------------------------------------------
         //  Pose evaluation
@@ -104,7 +104,7 @@ namespace Maneside
                 // defaults below are written.
                 for (int b = 0; b < 4; b++)
                 {
-                    float bw = (t * freq + off[b]) * TAU; float y = S(bw), ac = Cc(bw);
+                    float bw = (t * freq + off[b]) * TAU; float y = Sin(bw), ac = Cos(bw);
                     p.UpperAngles[b] += y * amp * (b < 2 ? 1f : 0.85f);
                     float ext = Math.Max(0f, ac);
                     if (b < 2) p.LowerAngles[b] -= ext * flexF; else p.LowerAngles[b] += ext * flexH;
@@ -112,43 +112,43 @@ namespace Maneside
             };
             // Per-seed phase offset: seed 10 gives 1.3 rad. It shifts the idle sines below and the
             // foal ear twitch.
-            float few = (seed % 97) * 0.13f;
+            float seedPhase = (seed % 97) * 0.13f;
             // Stance: fore legs nearly vertical, hind legs slanted back from the hip with the hock
             // bent forward by 0.30. The next line staggers the far legs a little so each pair does
             // not overlap exactly.
             for (int i = 0; i < 4; i++) { p.UpperAngles[i] = i < 2 ? 0.02f : -0.28f; p.LowerAngles[i] = i < 2 ? 0f : 0.30f; }
             p.UpperAngles[1] = -0.09f; p.UpperAngles[3] = -0.12f; p.LowerAngles[3] = 0.22f;
-            p.TailSway = S(t * 1.3f + few) * 0.12f;
+            p.TailSway = Sin(t * 1.3f + seedPhase) * 0.12f;
             // The ear pins back only while this slow sine is above 0.93, a short fraction of each
             // cycle.
-            p.Ear = (S(t * 0.7f + few) > 0.93f) ? -0.5f : 0f;
+            p.Ear = (Sin(t * 0.7f + seedPhase) > 0.93f) ? -0.5f : 0f;
             p.EarFar = 0.15f;
             // The eye closes while the phase modulo 4.1 is under 0.12, about 3% of each cycle.
-            float blink = (t * 0.37f + few) % 4.1f; p.EyeClosed = blink < 0.12f;
+            float blink = (t * 0.37f + seedPhase) % 4.1f; p.EyeClosed = blink < 0.12f;
             // flick cycles through 0..1; while it is under 0.08 the tail sway gains two full sine
             // waves of amplitude 0.5 squeezed into that window.
-            float flick = (t * 0.23f + few * 0.7f) % 1f;
-            if (flick < 0.08f) p.TailSway += S((flick / 0.08f) * TAU * 2) * 0.5f; // tail flick
+            float flick = (t * 0.23f + seedPhase * 0.7f) % 1f;
+            if (flick < 0.08f) p.TailSway += Sin((flick / 0.08f) * TAU * 2) * 0.5f; // tail flick
 
             switch (a)
             {
                 case Anim.Stand:
                     // Standing idles use sines of t without TAU, so they are slow: the neck's
                     // cycle takes about 12.6 units of t.
-                    p.Neck = -1.0f + S(t * 0.5f + few) * 0.04f;
-                    p.Head = 1.15f + S(t * 0.4f) * 0.05f;
-                    p.Dy = S(t * 1.6f) * 0.25f; break;
+                    p.Neck = -1.0f + Sin(t * 0.5f + seedPhase) * 0.04f;
+                    p.Head = 1.15f + Sin(t * 0.4f) * 0.05f;
+                    p.Dy = Sin(t * 1.6f) * 0.25f; break;
                 case Anim.Walk:
                     // Walk offsets 0.25, 0.75, 0 and 0.5 put each leg a quarter cycle from the
                     // next.
                     gait(0.9f, 0.32f, new[] { 0.25f, 0.75f, 0f, 0.5f }, 0.9f, 0.7f);
-                    p.Neck = -0.9f + S(t * 0.9f * TAU) * 0.05f; p.Head = 1.2f + S(t * 0.9f * TAU) * 0.06f; break;
+                    p.Neck = -0.9f + Sin(t * 0.9f * TAU) * 0.05f; p.Head = 1.2f + Sin(t * 0.9f * TAU) * 0.06f; break;
                 case Anim.Trot:
                     // Trot: diagonal pairs share a phase, near fore with far hind at 0 and far
                     // fore with near hind at 0.5. Dy uses |sin|, so the body lifts twice per
                     // stride, up to 1.2 px.
                     gait(1.5f, 0.42f, new[] { 0f, 0.5f, 0.5f, 0f }, 1.3f, 1.0f);
-                    p.Dy = -Math.Abs(S(t * 1.5f * TAU)) * 1.2f;
+                    p.Dy = -Math.Abs(Sin(t * 1.5f * TAU)) * 1.2f;
                     p.Neck = -0.85f; p.Head = 1.15f; p.TailLift = 0.2f; break;
                 case Anim.Gallop:
                 {
@@ -157,8 +157,8 @@ namespace Maneside
                     // only on the positive half of a shifted sine.
                     gait(2.0f, 0.78f, new[] { 0.55f, 0.45f, 0.1f, 0f }, 0.95f, 0.55f);
                     float g = t * 2f * TAU;
-                    p.Tilt = S(g) * 0.07f; p.Dy = -Math.Max(0f, S(g + 1.2f)) * 2.5f;
-                    p.Neck = -0.55f + S(g) * 0.12f; p.Head = 0.95f + S(g) * 0.1f;
+                    p.Tilt = Sin(g) * 0.07f; p.Dy = -Math.Max(0f, Sin(g + 1.2f)) * 2.5f;
+                    p.Neck = -0.55f + Sin(g) * 0.12f; p.Head = 0.95f + Sin(g) * 0.1f;
                     p.TailLift = 0.55f; p.Ear = 0.3f; p.EarFar = 0.4f; break;
                 }
                 case Anim.Graze: case Anim.Drink:
@@ -167,7 +167,7 @@ namespace Maneside
                     // Drink.
                     p.Neck = 0.95f; p.Head = 1.75f; p.UpperAngles[0] = 0.18f; p.UpperAngles[1] = -0.05f;
                     float k = a == Anim.Drink ? 0.4f : 1f;
-                    p.Chew = S(t * 7f) * k; p.Head += S(t * 3.5f) * 0.04f * k; break;
+                    p.Chew = Sin(t * 7f) * k; p.Head += Sin(t * 3.5f) * 0.04f * k; break;
                 case Anim.Lie: case Anim.SleepLie:
                     // NoGround keeps the rig where its own y = 0 sits on GroundY instead of
                     // snapping the folded feet to the ground.
@@ -179,7 +179,7 @@ namespace Maneside
                     if (a == Anim.SleepLie)
                     {
                         p.Neck = -0.1f; p.Head = 1.65f; p.EyeClosed = true; p.Ear = 0.5f;
-                        p.Dy = S(t * 1.1f) * 0.3f;
+                        p.Dy = Sin(t * 1.1f) * 0.3f;
                     }
                     else { p.Neck = -0.85f; p.Head = 1.2f; }
                     break;
@@ -194,10 +194,10 @@ namespace Maneside
                     p.Neck = -0.2f; p.Head = 1.6f;
                     for (int i = 0; i < 4; i++)
                     {
-                        p.UpperAngles[i] = (float)Math.PI + S(t * 9f + i * 1.7f) * 0.45f;
-                        p.LowerAngles[i] = (i < 2 ? -0.9f : 0.9f) + S(t * 9f + i) * 0.4f;
+                        p.UpperAngles[i] = (float)Math.PI + Sin(t * 9f + i * 1.7f) * 0.45f;
+                        p.LowerAngles[i] = (i < 2 ? -0.9f : 0.9f) + Sin(t * 9f + i) * 0.4f;
                     }
-                    p.Tilt = S(t * 4.5f) * 0.12f; break;
+                    p.Tilt = Sin(t * 4.5f) * 0.12f; break;
                 }
                 case Anim.Rear:
                 {
@@ -209,7 +209,7 @@ namespace Maneside
                     p.Neck = -1.25f + 0.4f * w; p.Head = 1.0f;
                     // Fore legs lift and fold with a paw sway on alternate phases, and Mouth opens
                     // once w passes 0.7.
-                    for (int i = 0; i < 2; i++) { p.UpperAngles[i] = 0.02f + 1.2f * w + S(t * 10f + i * 2) * 0.35f * w; p.LowerAngles[i] = -2.0f * w; }
+                    for (int i = 0; i < 2; i++) { p.UpperAngles[i] = 0.02f + 1.2f * w + Sin(t * 10f + i * 2) * 0.35f * w; p.LowerAngles[i] = -2.0f * w; }
                     for (int i = 2; i < 4; i++) { p.UpperAngles[i] = -0.28f + 0.62f * w; p.LowerAngles[i] = 0.30f; }
                     p.TailLift = -0.2f * w; p.Mouth = w > 0.7f; p.Ear = -0.4f; break;
                 }
@@ -218,7 +218,7 @@ namespace Maneside
                     // w = sin(min(1, 1.6t)·π) peaks at t ≈ 0.31 and is back to 0 from t = 0.625
                     // on. A positive tilt about a pivot ahead of the centre raises the
                     // hindquarters while the hind legs kick backward.
-                    float w = Math.Max(0, S(Math.Min(1f, t * 1.6f) * (float)Math.PI));
+                    float w = Math.Max(0, Sin(Math.Min(1f, t * 1.6f) * (float)Math.PI));
                     p.Tilt = 0.32f * w; p.PivX = 9f;
                     p.Neck = -0.5f + 0.9f * w; p.Head = 1.5f;
                     for (int i = 2; i < 4; i++) { p.UpperAngles[i] = -0.28f - 1.5f * w; p.LowerAngles[i] = 0.30f - 0.3f * w; }
@@ -231,27 +231,27 @@ namespace Maneside
                     // t = 2. The head angle falls toward 0.4, bringing the nose toward horizontal
                     // with a fast 0.05 tremble.
                     float w = Math.Min(1f, t * 3f) * Math.Max(0, Math.Min(1f, (2 - t) * 3));
-                    p.Neck = -1.0f - 0.35f * w; p.Head = 1.15f - 0.75f * w + S(t * 22f) * 0.05f * w;
+                    p.Neck = -1.0f - 0.35f * w; p.Head = 1.15f - 0.75f * w + Sin(t * 22f) * 0.05f * w;
                     p.Mouth = w > 0.5f; p.Ear = -0.3f; p.TailLift = 0.3f * w; break;
                 }
                 case Anim.HeadToss:
                 {
                     // Same half-sine shape as Buck, compressed into t in [0, 0.4].
-                    float w = Math.Max(0, S(Math.Min(1f, t * 2.5f) * (float)Math.PI));
+                    float w = Math.Max(0, Sin(Math.Min(1f, t * 2.5f) * (float)Math.PI));
                     p.Neck = -1.0f - 0.3f * w; p.Head = 1.15f - 0.8f * w; p.Ear = -0.4f * w; break;
                 }
                 case Anim.Nuzzle:
-                    p.Neck = -0.25f; p.Head = 0.75f + S(t * 4f) * 0.08f; p.Ear = -0.3f; p.EarFar = -0.2f; break;
+                    p.Neck = -0.25f; p.Head = 0.75f + Sin(t * 4f) * 0.08f; p.Ear = -0.3f; p.EarFar = -0.2f; break;
                 case Anim.Suckle:
                     // Head angle 0.25 holds the head nearly level and forward, and the tail
                     // swishes on a fast sine that replaces the idle sway.
-                    p.Neck = -0.05f; p.Head = 0.25f + S(t * 6f) * 0.06f; p.TailSway = S(t * 8f) * 0.45f; break;
+                    p.Neck = -0.05f; p.Head = 0.25f + Sin(t * 6f) * 0.06f; p.TailSway = Sin(t * 8f) * 0.45f; break;
                 case Anim.Jump:
                 {
                     // s runs 0→1 over t in [0, 0.625], and w = sin(sπ) is the flight arc. Tilt is
                     // nose-up on the rise and nose-down on the descent, and Draw lifts the whole
                     // rig by w·26·Scale.
-                    float s = Math.Min(1f, t * 1.6f); float w = S(s * (float)Math.PI);
+                    float s = Math.Min(1f, t * 1.6f); float w = Sin(s * (float)Math.PI);
                     p.NoGround = true; p.Tilt = (s < 0.5f ? -0.35f : 0.25f) * w;
                     p.Neck = -0.6f; p.Head = 1.0f; p.TailLift = 0.6f;
                     for (int i = 0; i < 2; i++) { p.UpperAngles[i] = 0.9f * w; p.LowerAngles[i] = -2.1f * w; }
@@ -261,15 +261,15 @@ namespace Maneside
                 case Anim.Scratch:
                     // Head angle 2.2 points the head down and back while the near fore is raised,
                     // with a fast rub driving both head and body.
-                    p.Neck = -0.2f; p.Head = 2.2f + S(t * 9f) * 0.15f; p.UpperAngles[0] = 0.35f; p.LowerAngles[0] = -0.4f;
-                    p.Dy = S(t * 9f) * 0.4f; break;
+                    p.Neck = -0.2f; p.Head = 2.2f + Sin(t * 9f) * 0.15f; p.UpperAngles[0] = 0.35f; p.LowerAngles[0] = -0.4f;
+                    p.Dy = Sin(t * 9f) * 0.4f; break;
                 case Anim.Shake:
                     // One fast sine at 26 rad per unit of t drives tilt, neck and ear together.
-                    p.Tilt = S(t * 26f) * 0.05f; p.Neck = -0.7f + S(t * 26f) * 0.15f; p.Head = 1.2f;
-                    p.Ear = S(t * 26f) * 0.6f; p.TailSway = S(t * 20f) * 0.6f; break;
+                    p.Tilt = Sin(t * 26f) * 0.05f; p.Neck = -0.7f + Sin(t * 26f) * 0.15f; p.Head = 1.2f;
+                    p.Ear = Sin(t * 26f) * 0.6f; p.TailSway = Sin(t * 20f) * 0.6f; break;
             }
             // A foal-only extra ear twitch while standing, on its own slow phase.
-            if (foal && a == Anim.Stand && S(t * 0.31f + few) > 0.97f) p.Ear = -0.4f; // foal curiosity
+            if (foal && a == Anim.Stand && Sin(t * 0.31f + seedPhase) > 0.97f) p.Ear = -0.4f; // foal curiosity
             return p;
         }
 
@@ -277,8 +277,8 @@ namespace Maneside
         /// Legs use this form: angle 0 gives (0, 1), straight down in this y-down space, and
         /// negative angles swing backward.
         /// </summary>
-        static Vec2 Dir(float a) => new Vec2(S(a), Cc(a));                 // neck-like: up at rest
-        static Vec2 DirH(float a) => new Vec2(Cc(a), S(a));                // head-like: right at rest
+        static Vec2 Dir(float a) => new Vec2(Sin(a), Cos(a));                 // neck-like: up at rest
+        static Vec2 DirH(float a) => new Vec2(Cos(a), Sin(a));                // head-like: right at rest
 
         // ------------------------------------------------------------------
         //  Geometric primitives
@@ -451,9 +451,9 @@ namespace Maneside
             // from NeckBase, and Muzzle is the head tip at angle p.Head, both as (cos, sin).
             float nk = 13.5f * r.Scale * (lk.Type == "thoroughbred" ? 1.08f : 1.0f);
             r.NeckBase = new Vec2(r.RadiusX * 0.74f, r.CenterY - r.RadiusY * 0.50f);
-            r.HeadBase = new Vec2(r.NeckBase.X + Cc(p.Neck) * nk, r.NeckBase.Y + S(p.Neck) * nk);
+            r.HeadBase = new Vec2(r.NeckBase.X + Cos(p.Neck) * nk, r.NeckBase.Y + Sin(p.Neck) * nk);
             r.NeckRadiusBase = (3.7f + 1.5f * r.Build) * r.Scale; r.NeckRadiusTip = (2.0f + 0.5f * r.Build) * r.Scale;
-            r.Muzzle = new Vec2(r.HeadBase.X + Cc(p.Head) * r.HeadLength, r.HeadBase.Y + S(p.Head) * r.HeadLength);
+            r.Muzzle = new Vec2(r.HeadBase.X + Cos(p.Head) * r.HeadLength, r.HeadBase.Y + Sin(p.Head) * r.HeadLength);
             r.HeadRadiusBase = (2.5f + 0.4f * r.Build) * L * (0.8f + 0.2f * g01);
             r.HeadRadiusTip = (1.55f + 0.35f * r.Build) * L * (0.80f + 0.20f * g01);
             // upH is fwdH turned a quarter turn toward −y, the top of the head. Jaw, ear root and
@@ -512,7 +512,7 @@ namespace Maneside
                     Vec2 ax = r.NeckBase + d * f;
                     float rr = r.NeckRadiusBase + (r.NeckRadiusTip - r.NeckRadiusBase) * f;
                     Vec2 origin = ax + side * (rr * 0.85f);
-                    float sway = S(t * 2.2f + i * 0.9f) * 0.35f;
+                    float sway = Sin(t * 2.2f + i * 0.9f) * 0.35f;
                     // Strand direction is mostly +y (hanging down) with a backward lean and a
                     // per-strand sway phase i·0.9, normalised before use.
                     Vec2 dir = new Vec2(-side.X * 0.35f - 0.25f + sway * 0.3f, 1f);
@@ -540,11 +540,11 @@ namespace Maneside
             for (int i = 0; i < tn; i++)
             {
                 float f = i / (float)(tn - 1);
-                sw += 0.14f + p.TailSway * (0.6f + f) * 0.4f + S(t * 1.7f + i * 0.7f) * 0.03f;
+                sw += 0.14f + p.TailSway * (0.6f + f) * 0.4f + Sin(t * 1.7f + i * 0.7f) * 0.03f;
                 // Each segment turns the angle by 0.14 plus sway and a small ripple, so the tail
                 // curls progressively. For sw = 1 the step is about (−0.66, 0.84) before
                 // normalising, back and down.
-                Vec2 dv = new Vec2(-Cc(sw) * 0.75f - 0.25f, S(sw)); var dl = (float)Math.Sqrt(dv.X * dv.X + dv.Y * dv.Y); dv = dv * (1f / dl);
+                Vec2 dv = new Vec2(-Cos(sw) * 0.75f - 0.25f, Sin(sw)); var dl = (float)Math.Sqrt(dv.X * dv.X + dv.Y * dv.Y); dv = dv * (1f / dl);
                 Vec2 nx = v + dv * (tailLen / tn);
                 // Segments in the first 20% of the length are 1.15× the base radius. After that
                 // the radius widens toward the tip as f² grows, reaching 1.6× at f = 1.
@@ -556,7 +556,7 @@ namespace Maneside
             }
 
             // world placement
-            r.cosT = Cc(p.Tilt); r.sinT = S(p.Tilt);
+            r.cosT = Cos(p.Tilt); r.sinT = Sin(p.Tilt);
             // Tilt pivots about PivX·Scale at body-centre height. The offset puts the rig origin
             // at (OriginX, GroundY + Dy).
             r.PivotX = p.PivX * r.Scale; r.PivotY = r.CenterY;
@@ -576,7 +576,7 @@ namespace Maneside
                 }
                 r.OffsetY -= maxy - GroundY;
             }
-            else if (a == Anim.Jump) r.OffsetY -= S(Math.Min(1f, t * 1.6f) * (float)Math.PI) * 26f * r.Scale;
+            else if (a == Anim.Jump) r.OffsetY -= Sin(Math.Min(1f, t * 1.6f) * (float)Math.PI) * 26f * r.Scale;
 
             // Raster works unflipped; the finished image is mirrored afterwards, together with its
             // outline and overlays.
@@ -660,10 +660,10 @@ namespace Maneside
                     case PartKind.Head: sh = (Ell(w, r.JawCenter, r.HeadRadiusBase * 1.05f, r.HeadRadiusBase * 1.05f) && !Caps(w, r.HeadBase, r.Muzzle, r.HeadRadiusBase * 0.8f, r.HeadRadiusTip * 0.8f, out _)) ? ShE(w, r.JawCenter, r.HeadRadiusBase * 1.1f, r.HeadRadiusBase * 1.1f) : ShC(w, r.HeadBase, r.Muzzle, r.HeadRadiusBase, r.HeadRadiusTip); break;
                     case PartKind.LegFrontNear: case PartKind.LegHindNear: case PartKind.LegFrontFar: case PartKind.LegHindFar:
                         // Back to the leg index: 0 near fore, 1 far fore, 2 near hind, 3 far hind.
-                        int i1 = hit == PartKind.LegFrontFar ? 1 : hit == PartKind.LegFrontNear ? 0 : hit == PartKind.LegHindNear ? 2 : 3;
+                        int leg = hit == PartKind.LegFrontFar ? 1 : hit == PartKind.LegFrontNear ? 0 : hit == PartKind.LegHindNear ? 2 : 3;
                         // Leg t below 0.5 is the upper segment and the rest the cannon, so each
                         // half shades around its own axis.
-                        sh = t01 < 0.5f ? ShC(w, r.LegTops[i1], r.Knees[i1], r.RadiusUpper[i1], r.RadiusKnee[i1]) : ShC(w, r.Knees[i1], r.Feet[i1], r.RadiusKnee[i1], r.RadiusFoot[i1]);
+                        sh = t01 < 0.5f ? ShC(w, r.LegTops[leg], r.Knees[leg], r.RadiusUpper[leg], r.RadiusKnee[leg]) : ShC(w, r.Knees[leg], r.Feet[leg], r.RadiusKnee[leg], r.RadiusFoot[leg]);
                         break;
                     // Hair gets a flat value that is 0.2 higher over the first 30% of its length.
                     case PartKind.Mane: case PartKind.Tail: sh = 0.25f + (t01 < 0.3f ? 0.2f : 0f); break;
@@ -761,8 +761,8 @@ namespace Maneside
                 uint c = 0; int bi = -1;
                 foreach (int j in new[] { px > 0 ? i - 1 : -1, px < CanvasWidth - 1 ? i + 1 : -1, py > 0 ? i - CanvasWidth : -1, py < CanvasHeight - 1 ? i + CanvasWidth : -1 })
                     if (j >= 0 && tmp[j] >> 24 != 0) { c = tmp[j]; bi = j; break; }
-                if (bi >= 0) { bool ue = py < CanvasHeight - 1 && tmp[i + CanvasWidth] >> 24 != 0 && (py == 0 || tmp[i - CanvasWidth] >> 24 == 0);
-                    img.D[i] = Col.Mix(c, 0xFF1B1218u, ue ? 0.62f : 0.80f); }
+                if (bi >= 0) { bool topEdge = py < CanvasHeight - 1 && tmp[i + CanvasWidth] >> 24 != 0 && (py == 0 || tmp[i - CanvasWidth] >> 24 == 0);
+                    img.D[i] = Col.Mix(c, 0xFF1B1218u, topEdge ? 0.62f : 0.80f); }
             }
             return img;
         }
@@ -859,7 +859,7 @@ namespace Maneside
         static bool SaddleHit(Rig r, Vec2 q, string style)
         {
             // The profile is built in rig space: x0..x1 is the saddle's extent along the back
-            // (shorter for racing), f the 0..1 position along it, pad the upper edge and hal the
+            // (shorter for racing), f the 0..1 position along it, pad the upper edge and lower the
             // lower edge just below the top of the back.
             float top = r.CenterY - r.RadiusY, L = r.Scale;
             float x0 = -4.5f * L, x1 = 4.8f * L;            // saddle extent along the back
@@ -873,10 +873,10 @@ namespace Maneside
                         - (f < 0.15f ? (0.15f - f) * 10f * L : 0f); // cantle
             // Western adds a horn that climbs 18·Scale per unit of f over the last 15%.
             if (style == "western" && f > 0.85f) pad -= (f - 0.85f) * 18f * L; // horn
-            float hal = top + (style == "western" ? 2.8f : 1.2f) * L;
+            float lower = top + (style == "western" ? 2.8f : 1.2f) * L;
             // Pixels between the two edges hit. Non-racing styles add a flap rectangle below the
             // back that reaches 0.30 of the half-height below centre, or 0.55 for western.
-            if (q.Y >= pad && q.Y <= hal) return true;
+            if (q.Y >= pad && q.Y <= lower) return true;
             if (style != "racing" && q.X > -1f * L && q.X < 4.2f * L && q.Y > top &&
                 q.Y < r.CenterY + r.RadiusY * (style == "western" ? 0.55f : 0.30f))
                 return true;
@@ -919,8 +919,8 @@ namespace Maneside
                 // roughens the edge.
                 int lv = lk.Legs[i] + (lk.Sabino > 0 ? 1 : 0);
                 float thr = lv >= 3 ? 0.5f : lv == 2 ? 0.74f : lv == 1 ? 0.9f : 2.0f;
-                float nfz = (H01(px, py, lk.Seed + i) - 0.5f) * 0.06f;
-                if (t > thr + nfz) c = Col.Hex("EFEBE4");
+                float jitter = (H01(px, py, lk.Seed + i) - 0.5f) * 0.06f;
+                if (t > thr + jitter) c = Col.Hex("EFEBE4");
                 if (lk.Feather && t > 0.82f) c = Col.Mix(c, lv > 0 ? Col.Hex("F2EEE8") : lk.Mane, 0.55f);
                 if (lk.Tob && t > 0.55f + i * 0.07f) c = Col.Hex("EFEBE4");
                 // Leg tack covers t from 0.56 to 0.88 (0.9 for bells). Bells only place gold
@@ -1065,7 +1065,7 @@ namespace Maneside
             {
                 case "tartan": { int cx = ((int)(x / 1.5f)) & 7, cy2 = ((int)(y / 1.5f)) & 7; if (cx == 0 || cy2 == 0) return Col.Hex("E8D27A"); if (cx < 3 || cy2 < 3) return Col.Dark(c, 0.3f); return c; }
                 case "stars": if ((Hash((int)(x / 3f), (int)(y / 3f), 77) & 0xF) == 0 && (px + py) % 3 == 0) return Col.Hex("FFE27A"); return Col.Mix(c, Col.Hex("101836"), v * 0.5f);
-                case "aurora": { float k = S(x * 0.25f + y * 0.1f) * 0.5f + 0.5f; return Col.Mix(Col.Mix(Col.Hex("173A5A"), Col.Hex("3CD6B0"), k), Col.Hex("9A6CE0"), Math.Max(0, S(x * 0.13f - 1f) * 0.6f)); }
+                case "aurora": { float k = Sin(x * 0.25f + y * 0.1f) * 0.5f + 0.5f; return Col.Mix(Col.Mix(Col.Hex("173A5A"), Col.Hex("3CD6B0"), k), Col.Hex("9A6CE0"), Math.Max(0, Sin(x * 0.13f - 1f) * 0.6f)); }
                 default: if (u > 0.9f || u < -0.95f) return Col.Light(c, 0.25f); return c;
             }
         }
