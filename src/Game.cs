@@ -27,7 +27,7 @@ namespace Maneside
         /// Both stay null until the /tack call returns, so readers such as Do check for null first.
         /// </summary>
         public static Dictionary<string, object> TackDefs;
-        public static Dictionary<string, object> RarDefs;
+        public static Dictionary<string, object> RarityDefs;
 
         public Settings Set = Settings.Load();
         public Dictionary<string, object> State;                    // /state
@@ -133,7 +133,7 @@ namespace Maneside
                 if (r != null)
                 {
                     TackDefs = JsonReader.GetDictionary(r, "items");
-                    RarDefs = JsonReader.GetDictionary(r, "rar");
+                    RarityDefs = JsonReader.GetDictionary(r, "rar");
                     // Actors created before the definitions arrived are updated again so that they
                     // pick the definitions up.
                     foreach (var a in Actors.Values) a.Update(a.Data);

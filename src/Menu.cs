@@ -65,7 +65,7 @@ namespace Maneside
         /// herd and the horse show. Null means not yet loaded or cleared after an action, which
         /// makes the page fetch again on its next draw.
         /// </summary>
-        Dictionary<string, object> market, auction, friends, fherd, show;
+        Dictionary<string, object> market, auction, friends, friendHerd, show;
         /// <summary>
         /// Times in seconds (Environment.TickCount / 1000) of the last request for each list,
         /// compared with that page's refresh interval; redrawAt is the time at which Update next
@@ -440,7 +440,7 @@ namespace Maneside
                     if (spr.D[y * spr.W + x] >> 24 != 0) { minX = Math.Min(minX, x); maxX = Math.Max(maxX, x); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y); }
             // bw and bh are the size of the opaque box, counting both edges.
             int bw = maxX - minX + 1, bh = maxY - minY + 1;
-            var t2 = new Pixmap(cw, ch);
+            var thumb = new Pixmap(cw, ch);
             // Prefer a whole-pixel zoom (keeps pixel art crisp), else shrink-to-fit.
             if ((bw * 2 <= cw && bh * 2 <= ch - 4) || (bw <= cw && bh <= ch - 2))
             {
@@ -454,7 +454,7 @@ namespace Maneside
                         // z) inside the box. Transparent pixels are skipped, so the cell stays
                         // transparent there and the pasture drawn beneath it shows through.
                         uint px = spr.D[(minY + y / z) * spr.W + minX + x / z];
-                        if (px >> 24 != 0) t2.Put(ox + x, oy + y, px);
+                        if (px >> 24 != 0) thumb.Put(ox + x, oy + y, px);
                     }
             }
             else
@@ -470,14 +470,14 @@ namespace Maneside
                         // Each target pixel maps back by dividing by s and truncating, which
                         // samples the source without any filtering.
                         uint px = spr.D[(minY + (int)(y / s)) * spr.W + minX + (int)(x / s)];
-                        if (px >> 24 != 0) t2.Put(ox + x, oy + y, px);
+                        if (px >> 24 != 0) thumb.Put(ox + x, oy + y, px);
                     }
             }
             // Once more than 300 entries are cached, the whole cache is dropped rather than
             // trimmed.
             if (thumbs.Count > 300) thumbs.Clear();
-            thumbs[key] = t2;
-            return t2;
+            thumbs[key] = thumb;
+            return thumb;
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace Maneside
         /// Any non-zero sex value shows the male sign and 0 shows the female sign; the breeding
         /// code tests for exactly 1 as a stallion.
         /// </summary>
-        static string SexS(object h) { return JsonReader.GetLong(h, "sex") != 0 ? "♂" : "♀"; }
+        static string SexSign(object h) { return JsonReader.GetLong(h, "sex") != 0 ? "♂" : "♀"; }
 
         /// <summary>
         /// Herd page: ranch supplies at the top, a scrollable 4-column card grid of every horse,
@@ -555,7 +555,7 @@ namespace Maneside
             // positions are shifted by the grid origin, so hit tests work in view coordinates.
             var view = new Pixmap(600, gh);
             var old = u.P; u.P = view;
-            int ly = u.My, lx = u.Mx, cy = u.Cy, cc = u.Cx;
+            int ly = u.My, lx = u.Mx, cy = u.Cy, cx = u.Cx;
             u.My -= gy; u.Mx -= gx; u.Cy -= gy; u.Cx -= gx;
             for (int i = 0; i < list.Count; i++)
             {
@@ -567,7 +567,7 @@ namespace Maneside
                 u.Panel(x, y, cw, ch, hov ? Palette.White : Palette.Paper2);
                 Pasture(view, x + 4, y + 4, cw - 8, 58);
                 view.Draw(Thumb(h, cw - 8, 58), x + 4, y + 4);
-                Font.Draw(view, SexS(h) + " " + Cut(JsonReader.GetString(h, "name"), 15), x + 6, y + 64, Palette.Ink, 1, true);
+                Font.Draw(view, SexSign(h) + " " + Cut(JsonReader.GetString(h, "name"), 15), x + 6, y + 64, Palette.Ink, 1, true);
                 Font.Draw(view, Cut(Localization.PickText(JsonReader.GetDictionary(h, "color")), 22), x + 6, y + 76, Palette.Muted);
                 var needs = JsonReader.GetDictionary(h, "needs");
                 u.Bar(x + 6, y + 90, 64, JsonReader.GetFloat(needs, "hunger") / 100, Palette.Gold, null, "hay");
@@ -591,7 +591,7 @@ namespace Maneside
             }
             // Restores the real pixmap and the input coordinates; everything drawn after this
             // point uses frame coordinates again.
-            u.P = old; u.My = ly; u.Mx = lx; u.Cy = cy; u.Cx = cc;
+            u.P = old; u.My = ly; u.Mx = lx; u.Cy = cy; u.Cx = cx;
             p.Draw(view, gx, gy);
 
             // Memory strip at the bottom.
@@ -640,7 +640,7 @@ namespace Maneside
                 // selecting a horse clears horseInfo so its details are fetched.
                 bool hov = u.Hover(10, top + ry, 150, 20);
                 col.RoundRect(0, ry, 150, 20, 3, on ? Palette.Wood : hov ? Palette.PaperDark : Palette.Paper2);
-                Font.Draw(col, SexS(h) + " " + Cut(JsonReader.GetString(h, "name"), 18), 6, ry + 5, on ? Palette.White : Palette.Ink);
+                Font.Draw(col, SexSign(h) + " " + Cut(JsonReader.GetString(h, "name"), 18), 6, ry + 5, on ? Palette.White : Palette.Ink);
                 if (u.Area(10, top + ry, 150, 20) && ry >= 0 && ry < 350) { sel = (int)JsonReader.GetLong(h, "id"); sub = Math.Min(sub, 5); horseInfo = null; }
             }
             p.Draw(col, 10, top);
@@ -653,7 +653,7 @@ namespace Maneside
             int bx = 168, bw = W - bx - 10;
             Pasture(p, bx, 62, 200, 120);
             p.Draw(Thumb(horse, 200, 118, Anim.Stand, Environment.TickCount / 1000f % 8), bx, 62);
-            Font.Draw(p, SexS(horse) + " " + JsonReader.GetString(horse, "name"), bx + 210, 64, Palette.Ink, 2);
+            Font.Draw(p, SexSign(horse) + " " + JsonReader.GetString(horse, "name"), bx + 210, 64, Palette.Ink, 2);
             Font.Draw(p, Localization.PickText(JsonReader.GetDictionary(horse, "color")), bx + 210, 88, Palette.Ink, 1, true);
             Font.Draw(p, Localization.PickText(JsonReader.GetDictionary(horse, "type")) + " · " + JsonReader.GetLong(horse, "height") + " cm · " + Card.Age(JsonReader.GetFloat(horse, "age")), bx + 210, 102, Palette.Muted);
             Font.Draw(p, Localization.Pick("Wert ca. ", "Value approx. ") + JsonReader.GetLong(horse, "value"), bx + 210, 116, Palette.Muted);
@@ -837,7 +837,7 @@ namespace Maneside
                 Font.Draw(p, role, bx + 4, by + 3, Palette.Muted);
                 if (o != null)
                 {
-                    Font.Draw(p, SexS(o) + " " + Cut(JsonReader.GetString(o, "name"), 14), bx + 4, by + 15, Palette.Ink, 1, true);
+                    Font.Draw(p, SexSign(o) + " " + Cut(JsonReader.GetString(o, "name"), 14), bx + 4, by + 15, Palette.Ink, 1, true);
                 }
                 else Font.Draw(p, "–", bx + 4, by + 15, Palette.Muted);
             }
@@ -851,7 +851,7 @@ namespace Maneside
             int kx = x + 264;
             Font.Draw(p, Localization.Pick("Nachkommen", "Offspring"), kx, y, Palette.Ink, 1, true);
             int ky = y + 14;
-            foreach (var k in kids) { Font.Draw(p, SexS(k) + " " + Cut(JsonReader.GetString(k, "name"), 12) + " – " + Cut(Localization.PickText(JsonReader.GetDictionary(k, "color")), 16), kx, ky, Palette.Ink); ky += 12; }
+            foreach (var k in kids) { Font.Draw(p, SexSign(k) + " " + Cut(JsonReader.GetString(k, "name"), 12) + " – " + Cut(Localization.PickText(JsonReader.GetDictionary(k, "color")), 16), kx, ky, Palette.Ink); ky += 12; }
             if (!kids.Any()) Font.Draw(p, Localization.Pick("noch keine", "none yet"), kx, ky, Palette.Muted);
         }
 
@@ -884,8 +884,8 @@ namespace Maneside
                     if (u.Button(x + 34, y + 52, 30, 18, "+", Palette.WoodL)) g.Do("/stud", Net.NewDictionary("horse", sel, "fee", fee + 25));
                     if (u.Button(x + 70, y + 52, 120, 18, Localization.Pick("Nicht mehr anbieten", "Stop offering"), Palette.Red)) g.Do("/stud", Net.NewDictionary("horse", sel, "fee", -1));
                 }
-                long reb = JsonReader.GetLong(h, "breedLeft");
-                if (reb > 0) Font.Draw(p, Localization.Pick("Pause noch " + Widgets.Time(reb), "Rest for " + Widgets.Time(reb)), x, y + 80, Palette.Muted);
+                long rest = JsonReader.GetLong(h, "breedLeft");
+                if (rest > 0) Font.Draw(p, Localization.Pick("Pause noch " + Widgets.Time(rest), "Rest for " + Widgets.Time(rest)), x, y + 80, Palette.Muted);
             }
             else
             {
@@ -897,7 +897,7 @@ namespace Maneside
                 // Candidates are the player's own adult stallions with a null owner, followed by
                 // friends' studs gathered by LoadFriends, which carry the friend's name.
                 var stallions = g.Horses.Where(o => JsonReader.GetLong(o, "sex") == 1 && JsonReader.GetFloat(o, "age") >= 3).Select(o => (o: o, owner: (string)null)).ToList();
-                if (fherdAll != null) stallions.AddRange(fherdAll);
+                if (friendStuds != null) stallions.AddRange(friendStuds);
                 // Friends and their studs are fetched again when the data is missing or older than
                 // 60 seconds.
                 if (friends == null || Environment.TickCount / 1000.0 - friendsAt > 60) LoadFriends(true);
@@ -908,7 +908,7 @@ namespace Maneside
                 foreach (var s in stallions.Take(6))
                 {
                     var o = s.o; bool on = breedPick == JsonReader.GetLong(o, "id");
-                    string label = SexS(o) + " " + Cut(JsonReader.GetString(o, "name"), 12) + " · " + Cut(Localization.PickText(JsonReader.GetDictionary(o, "color")), 14) + (s.owner != null ? " (" + s.owner + ", " + JsonReader.GetLong(o, "studFee") + ")" : "");
+                    string label = SexSign(o) + " " + Cut(JsonReader.GetString(o, "name"), 12) + " · " + Cut(Localization.PickText(JsonReader.GetDictionary(o, "color")), 14) + (s.owner != null ? " (" + s.owner + ", " + JsonReader.GetLong(o, "studFee") + ")" : "");
                     if (u.Button(x, ly, 260, 16, label, on ? Palette.Gold : Palette.Paper)) { breedPick = (int)JsonReader.GetLong(o, "id"); odds = null; }
                     ly += 18;
                 }
@@ -961,7 +961,7 @@ namespace Maneside
                 var d = JsonReader.GetDictionary(Game.TackDefs, have);
                 if (d != null)
                 {
-                    Font.Draw(p, Cut(Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de"), 26), x + 84, yy + 2, Palette.Rar(JsonReader.GetString(d, "rar")), 1, true);
+                    Font.Draw(p, Cut(Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de"), 26), x + 84, yy + 2, Palette.Rarity(JsonReader.GetString(d, "rar")), 1, true);
                     // Removing sends an empty item for that slot.
                     if (u.Button(x + 250, yy, 60, 15, Localization.Pick("Ablegen", "Remove"), Palette.WoodL)) g.Do("/equip", Net.NewDictionary("horse", sel, "slot", slots[i], "item", ""));
                 }
@@ -970,8 +970,8 @@ namespace Maneside
             }
             if (deco.Count > 0 && u.Button(x, yy + 2, 120, 16, Localization.Pick("Alles ablegen", "Remove all"), Palette.Red)) g.Do("/undress", Net.NewDictionary("horse", sel));
             // Storage on the right.
-            int sxx = x + 322;
-            Font.Draw(p, Localization.Pick("Im Lager:", "In storage:"), sxx, y, Palette.Ink, 1, true);
+            int storageX = x + 322;
+            Font.Draw(p, Localization.Pick("Im Lager:", "In storage:"), storageX, y, Palette.Ink, 1, true);
             // Storage lists the stock entries that are tack definitions and have a count above 0.
             var owned = stock == null ? new List<KeyValuePair<string, object>>() : stock.Where(kv => Game.TackDefs != null && Game.TackDefs.ContainsKey(kv.Key) && Convert.ToInt64(kv.Value) > 0).ToList();
             int oy = y + 14 - scroll;
@@ -982,15 +982,15 @@ namespace Maneside
                 // oy down by 17 px, so positions stay consistent while scrolling.
                 if (oy > y && oy < H - 24)
                 {
-                    Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), sxx, oy - 1, 1, Col.Hex(JsonReader.GetString(d, "color")));
+                    Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), storageX, oy - 1, 1, Col.Hex(JsonReader.GetString(d, "color")));
                     // Clicking a stored item equips it on this horse; only the item id is sent, no
                     // slot.
-                    if (u.Button(sxx + 14, oy, w - (sxx - x) - 16, 15, Cut((Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) + " ×" + kv.Value, 28), Palette.Paper)) g.Do("/equip", Net.NewDictionary("horse", sel, "item", kv.Key));
-                    p.Rect(sxx + 14, oy + 2, 2, 10, Palette.Rar(JsonReader.GetString(d, "rar")));
+                    if (u.Button(storageX + 14, oy, w - (storageX - x) - 16, 15, Cut((Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) + " ×" + kv.Value, 28), Palette.Paper)) g.Do("/equip", Net.NewDictionary("horse", sel, "item", kv.Key));
+                    p.Rect(storageX + 14, oy + 2, 2, 10, Palette.Rarity(JsonReader.GetString(d, "rar")));
                 }
                 oy += 17;
             }
-            if (owned.Count == 0) Font.Wrap(p, Localization.Pick("Noch keine Ausrüstung. Gibt's im Laden, als Fundstück beim Pflegen und im Auktionshaus.", "No tack yet. Find it in the shop, while caring, or at the auction house."), sxx, y + 14, w - (sxx - x), Palette.Muted, 1, true);
+            if (owned.Count == 0) Font.Wrap(p, Localization.Pick("Noch keine Ausrüstung. Gibt's im Laden, als Fundstück beim Pflegen und im Auktionshaus.", "No tack yet. Find it in the shop, while caring, or at the auction house."), storageX, y + 14, w - (storageX - x), Palette.Muted, 1, true);
         }
 
         /// <summary>
@@ -1002,8 +1002,8 @@ namespace Maneside
         {
             // The flag is true when the horse has no tack dictionary or an empty one, and trading
             // only continues in that case.
-            bool dressed = JsonReader.GetDictionary(h, "deco") == null || JsonReader.GetDictionary(h, "deco").Count == 0;
-            if (!dressed)
+            bool bare = JsonReader.GetDictionary(h, "deco") == null || JsonReader.GetDictionary(h, "deco").Count == 0;
+            if (!bare)
             {
                 Font.Wrap(p, Localization.Pick("Zum Verkaufen, Versteigern oder Tauschen muss das Pferd erst alle Ausrüstung ablegen.", "To sell, auction or trade, the horse must first take off all tack."), x, y, w, Palette.Red, 1, true);
                 if (u.Button(x, y + 28, 140, 18, Localization.Pick("Alles ablegen", "Remove all"), Palette.WoodL)) g.Do("/undress", Net.NewDictionary("horse", sel));
@@ -1163,10 +1163,10 @@ namespace Maneside
                     if (iy > 100 && iy < H - 26)
                     {
                         u.Panel(x, iy, w0, 22, Palette.Paper);
-                        p.Rect(x + 2, iy + 3, 3, 16, Palette.Rar(JsonReader.GetString(d, "rar")));
+                        p.Rect(x + 2, iy + 3, 3, 16, Palette.Rarity(JsonReader.GetString(d, "rar")));
                         Icons.Draw(p, Icons.ForSlot(JsonReader.GetString(d, "slot")), x + 8, iy + 5, 1, Col.Hex(JsonReader.GetString(d, "color")));
                         Font.Draw(p, (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) + "  ×" + kv.Value, x + 24, iy + 6, Palette.Ink);
-                        Font.Draw(p, Localization.PickText(Rarity(JsonReader.GetString(d, "rar"))), x + 280, iy + 6, Palette.Rar(JsonReader.GetString(d, "rar")), 1, true);
+                        Font.Draw(p, Localization.PickText(Rarity(JsonReader.GetString(d, "rar"))), x + 280, iy + 6, Palette.Rarity(JsonReader.GetString(d, "rar")), 1, true);
                         // Auctioning an item opens a dialog filled in with a start bid of 50 and
                         // no buyout.
                         if (u.Button(x + w0 - 110, iy + 2, 102, 17, Localization.Pick("Versteigern", "Auction"), Palette.Gold)) { dlg = "auctionItem"; dlgData = Net.NewDictionary("item", kv.Key); u.Text["n_astart"] = "50"; u.Text["n_abuy"] = ""; }
@@ -1179,9 +1179,9 @@ namespace Maneside
         }
 
         /// <summary>
-        /// Returns the localized text dictionary for a rarity key from Game.RarDefs.
+        /// Returns the localized text dictionary for a rarity key from Game.RarityDefs.
         /// </summary>
-        static Dictionary<string, object> Rarity(string r) { var d = JsonReader.GetDictionary(Game.RarDefs, r); return d; }
+        static Dictionary<string, object> Rarity(string r) => JsonReader.GetDictionary(Game.RarityDefs, r);
 
         /// <summary>
         /// Horse market sub-tab. Listings are fetched when missing or older than 20 seconds, and
@@ -1199,7 +1199,7 @@ namespace Maneside
                     u.Panel(x, ly, w, 56, Palette.Paper);
                     Pasture(p, x + 3, ly + 3, 110, 50);
                     p.Draw(Thumb(o, 110, 50), x + 3, ly + 3);
-                    Font.Draw(p, SexS(o) + " " + JsonReader.GetString(o, "name") + " · " + Card.Age(JsonReader.GetFloat(o, "age")), x + 120, ly + 8, Palette.Ink, 1, true);
+                    Font.Draw(p, SexSign(o) + " " + JsonReader.GetString(o, "name") + " · " + Card.Age(JsonReader.GetFloat(o, "age")), x + 120, ly + 8, Palette.Ink, 1, true);
                     Font.Draw(p, Localization.PickText(JsonReader.GetDictionary(o, "color")) + " · " + Localization.PickText(JsonReader.GetDictionary(o, "type")), x + 120, ly + 21, Palette.Muted);
                     // When the seller is empty, the line ends with the dealer word instead, for
                     // example "Speed 5 · Stamina 7 · by Dealer".
@@ -1237,8 +1237,8 @@ namespace Maneside
                     u.Panel(x, ly, w, 56, leading ? Col.Hex("E6F2D2") : Palette.Paper);
                     var horse = JsonReader.GetDictionary(o, "horse");
                     string line;
-                    if (horse != null) { Pasture(p, x + 3, ly + 3, 110, 50); p.Draw(Thumb(horse, 110, 50), x + 3, ly + 3); line = SexS(horse) + " " + JsonReader.GetString(horse, "name") + " – " + Localization.PickText(JsonReader.GetDictionary(horse, "color")); }
-                    else { var d = JsonReader.GetDictionary(Game.TackDefs, JsonReader.GetString(o, "item")); Icons.Draw(p, d != null ? Icons.ForSlot(JsonReader.GetString(d, "slot")) : JsonReader.GetString(o, "item"), x + 24, ly + 10, 2, d != null ? Col.Hex(JsonReader.GetString(d, "color")) : 0); line = JsonReader.GetLong(o, "n") + "× " + (d != null ? (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) : JsonReader.GetString(o, "item")); if (d != null) p.Rect(x + 3, ly + 3, 3, 38, Palette.Rar(JsonReader.GetString(d, "rar"))); }
+                    if (horse != null) { Pasture(p, x + 3, ly + 3, 110, 50); p.Draw(Thumb(horse, 110, 50), x + 3, ly + 3); line = SexSign(horse) + " " + JsonReader.GetString(horse, "name") + " – " + Localization.PickText(JsonReader.GetDictionary(horse, "color")); }
+                    else { var d = JsonReader.GetDictionary(Game.TackDefs, JsonReader.GetString(o, "item")); Icons.Draw(p, d != null ? Icons.ForSlot(JsonReader.GetString(d, "slot")) : JsonReader.GetString(o, "item"), x + 24, ly + 10, 2, d != null ? Col.Hex(JsonReader.GetString(d, "color")) : 0); line = JsonReader.GetLong(o, "n") + "× " + (d != null ? (Localization.English ? JsonReader.GetString(d, "en") : JsonReader.GetString(d, "de")) : JsonReader.GetString(o, "item")); if (d != null) p.Rect(x + 3, ly + 3, 3, 38, Palette.Rarity(JsonReader.GetString(d, "rar"))); }
                     Font.Draw(p, Cut(line, 44), x + 120, ly + 8, Palette.Ink, 1, true);
                     // Before the first bid the start price shows; after it, the amount, the bidder
                     // and the bid count.
@@ -1267,7 +1267,7 @@ namespace Maneside
         /// <summary>
         /// Fetches the friend list. Then, for every friend offering studs, it fetches that friend's
         /// herd and keeps the adult stallions with a stud fee of 0 or more, tagged with the
-        /// friend's name. The herd requests run independently, and after each reply fherdAll is set
+        /// friend's name. The herd requests run independently, and after each reply friendStuds is set
         /// to the shared list, so Breed shows studs as they arrive.
         /// </summary>
         void LoadFriends(bool herds)
@@ -1287,7 +1287,7 @@ namespace Maneside
                         if (rh == null) return;
                         foreach (var o in JsonReader.GetList(rh, "horses").Where(h => JsonReader.GetLong(h, "sex") == 1 && JsonReader.GetLong(h, "studFee") >= 0 && JsonReader.GetBool(h, "adult")))
                             all.Add((o, nm));
-                        fherdAll = all; Dirty = true;
+                        friendStuds = all; Dirty = true;
                     });
                 }
             });
@@ -1296,7 +1296,7 @@ namespace Maneside
         /// Friends' studs collected by LoadFriends, each paired with its owner's name; null until
         /// the first herd reply arrives.
         /// </summary>
-        List<(Dictionary<string, object> o, string owner)> fherdAll;
+        List<(Dictionary<string, object> o, string owner)> friendStuds;
 
         /// <summary>
         /// Friends page: a Friends sub-tab with code exchange, pending requests and the friend
@@ -1352,9 +1352,9 @@ namespace Maneside
                 Font.Draw(p, Localization.Pick(JsonReader.GetLong(f, "herd") + " Pferde · " + JsonReader.GetLong(f, "studs") + " Deckhengste", JsonReader.GetLong(f, "herd") + " horses · " + JsonReader.GetLong(f, "studs") + " studs"), x + 90, ly + 19, Palette.Muted);
                 if (u.Button(x + 90, ly + 30, 80, 15, Localization.Pick("Herde ansehen", "View herd"), Palette.Teal))
                 {
-                    // The friend id is kept as text and sent as it is; clearing fherd makes that
+                    // The friend id is kept as text and sent as it is; clearing friendHerd makes that
                     // friend's herd load.
-                    friendView = JsonReader.GetString(f, "id"); fherd = null; scroll = 0;
+                    friendView = JsonReader.GetString(f, "id"); friendHerd = null; scroll = 0;
                 }
                 // Gift buttons.
                 int gx = x + w0 - 170;
@@ -1374,18 +1374,18 @@ namespace Maneside
         }
 
         /// <summary>
-        /// Shows a friend's herd in three columns with rows 90 px apart. fherd is set to an empty
+        /// Shows a friend's herd in three columns with rows 90 px apart. friendHerd is set to an empty
         /// dictionary before the request, so the herd is requested only once, and a failed reply
         /// leaves it empty.
         /// </summary>
         void FriendHerd(Pixmap p, int x, int y, int w)
         {
-            if (fherd == null) { fherd = new Dictionary<string, object>(); Net.Call("GET", "/friend/herd", Net.NewDictionary("id", friendView), (r, e) => { fherd = r ?? new Dictionary<string, object>(); Dirty = true; }); }
+            if (friendHerd == null) { friendHerd = new Dictionary<string, object>(); Net.Call("GET", "/friend/herd", Net.NewDictionary("id", friendView), (r, e) => { friendHerd = r ?? new Dictionary<string, object>(); Dirty = true; }); }
             if (u.Button(x, y, 70, 18, Localization.Pick("‹ Zurück", "‹ Back"), Palette.WoodL)) { friendView = null; return; }
-            Font.Draw(p, Localization.Pick("Herde von ", "Herd of ") + JsonReader.GetString(fherd, "name"), x + 80, y + 2, Palette.Ink, 2);
+            Font.Draw(p, Localization.Pick("Herde von ", "Herd of ") + JsonReader.GetString(friendHerd, "name"), x + 80, y + 2, Palette.Ink, 2);
             int ly = y + 28 - scroll;
             int cnt = 0;
-            foreach (var o in JsonReader.GetList(fherd, "horses"))
+            foreach (var o in JsonReader.GetList(friendHerd, "horses"))
             {
                 int tx = x + (cnt % 3) * (w / 3), ww = w / 3 - 4;
                 if (ly > 84 && ly < H - 60)
@@ -1393,7 +1393,7 @@ namespace Maneside
                     u.Panel(tx, ly, ww, 86, Palette.Paper);
                     Pasture(p, tx + 3, ly + 3, ww - 6, 44);
                     p.Draw(Thumb(o, ww - 6, 44), tx + 3, ly + 3);
-                    Font.Draw(p, SexS(o) + " " + Cut(JsonReader.GetString(o, "name"), 14), tx + 6, ly + 50, Palette.Ink, 1, true);
+                    Font.Draw(p, SexSign(o) + " " + Cut(JsonReader.GetString(o, "name"), 14), tx + 6, ly + 50, Palette.Ink, 1, true);
                     Font.Draw(p, Cut(Localization.PickText(JsonReader.GetDictionary(o, "color")), 26), tx + 6, ly + 62, Palette.Muted);
                     // Stallions with a fee of 0 or more are marked as studs, with their fee.
                     if (JsonReader.GetLong(o, "studFee") >= 0 && JsonReader.GetLong(o, "sex") == 1)
@@ -1415,15 +1415,15 @@ namespace Maneside
             Icons.Draw(p, "trophy", x, y, 2);
             Font.Draw(p, Localization.Pick("Pferdeschau", "Horse show") + " " + JsonReader.GetString(show, "week"), x + 30, y, Palette.Ink, 2);
             Font.Draw(p, Localization.Pick(JsonReader.GetLong(show, "count") + " Teilnehmer · endet in " + Widgets.Time(JsonReader.GetLong(show, "endsIn")), JsonReader.GetLong(show, "count") + " entries · ends in " + Widgets.Time(JsonReader.GetLong(show, "endsIn"))), x + 30, y + 22, Palette.Muted);
-            long ent = JsonReader.GetLong(show, "entered");
-            var me = g.Horses.FirstOrDefault(h => JsonReader.GetLong(h, "id") == ent);
+            long entered = JsonReader.GetLong(show, "entered");
+            var me = g.Horses.FirstOrDefault(h => JsonReader.GetLong(h, "id") == entered);
             Font.Draw(p, me != null ? Localization.Pick("Dein Pferd: ", "Your horse: ") + JsonReader.GetString(me, "name") : Localization.Pick("Melde ein erwachsenes Pferd im Stutbuch unter „Handel“ an.", "Enter an adult horse in the studbook under “Trade”."), x, y + 40, me != null ? Palette.GreenD : Palette.Ink, 1, me != null);
             Font.Wrap(p, Localization.Pick("Bewertet werden seltene Farben, Bindung, Gesundheit und Pflege. Die besten drei gewinnen Hufeisen und seltene Ausrüstung.", "Judged on rare colours, bond, health and grooming. The top three win horseshoes and rare tack."), x, y + 56, w, Palette.Muted, 1, true);
-            var lastW = JsonReader.GetDictionary(show, "last");
-            if (lastW == null) return;
+            var lastWeek = JsonReader.GetDictionary(show, "last");
+            if (lastWeek == null) return;
             Font.Draw(p, Localization.Pick("Letzte Woche:", "Last week:"), x, y + 84, Palette.Ink, 1, true);
             int cnt = 0;
-            foreach (var t in JsonReader.GetList(lastW, "top").Take(6))
+            foreach (var t in JsonReader.GetList(lastWeek, "top").Take(6))
             {
                 int tx = x + (cnt % 3) * (w / 3), ty = y + 98 + (cnt / 3) * 96, ww = w / 3 - 4;
                 u.Panel(tx, ty, ww, 92, cnt == 0 ? Col.Hex("FFF1C8") : Palette.Paper);

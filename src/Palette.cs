@@ -42,7 +42,7 @@ namespace Maneside
         /// Colour of a tack rarity key from the /tack definitions: common grey-brown, uncommon
         /// green, rare blue, epic purple, legendary orange-gold. Unknown or missing keys get Muted.
         /// </summary>
-        public static uint Rar(string rar)
+        public static uint Rarity(string rar)
         {
             switch (rar)
             {

@@ -105,7 +105,7 @@ namespace Maneside.Tests
             H.Tick(g); H.Settle(g);
             H.ClickMenu(g, 148, 155);                    // View herd
             H.Settle(g); H.Tick(g); H.Settle(g);
-            var fh = H.Get<Dictionary<string, object>>(g.Menu, "fherd");
+            var fh = H.Get<Dictionary<string, object>>(g.Menu, "friendHerd");
             Assert.Equal(nc, JsonReader.GetString(fh, "name"));
             Assert.Equal(3, JsonReader.GetList(fh, "horses").Count);
             H.ClickMenu(g, 50, 98);                      // Back
