@@ -23,7 +23,6 @@ namespace Maneside
         /// </summary>
         const int W = 212, H = 176;
         readonly Widgets u = new Widgets();
-        int mx = -1, my = -1;
 
         public Card(Game gm)
         {

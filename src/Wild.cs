@@ -50,15 +50,13 @@ namespace Maneside
         private const int W = 260, H = 190;
         private int stage; // 0 running, 1 rope, 2 trust, 3 tamed, 4 away
         /// <summary>
-        /// ring is the phase of the throw marker and ringV its speed. nerv and trust are meters
+        /// ring is the phase of the throw marker and ringV its speed. stress and trust are meters
         /// from 0 to 1, ears is 1 when forward, earT counts down to the next ear change, and talk
         /// holds the seconds of soft talk left.
         /// </summary>
-        private float ring, ringV = 1.2f, nerv, trust, ears, earT, talk;
+        private float ring, ringV = 1.2f, stress, trust, ears, earT, talk;
         private int hits, miss;
         private string msg;
-        private float msgT;
-        private double gameStart;
 
         public void Update(float dt, double now, bool hide)
         {
@@ -92,7 +90,7 @@ namespace Maneside
             {
                 a.AnimTime += dt;
                 if (stage == 1) a.Pose = Anim.Gallop;
-                else a.Pose = nerv > 0.6f ? Anim.Rear : (trust > 0.6f ? Anim.Stand : Anim.HeadToss);
+                else a.Pose = stress > 0.6f ? Anim.Rear : (trust > 0.6f ? Anim.Stand : Anim.HeadToss);
             }
             a.Render(hide);
             // Tick runs only while the window is shown, so the meters stay frozen while it is
@@ -137,11 +135,9 @@ namespace Maneside
             if (JsonReader.GetLong(JsonReader.GetDictionary(g.Player, "stock"), "lasso") <= 0)
             { g.Toast(Localization.Pick("Du brauchst ein Lasso – gibt es im Laden unter „Hof“.",
                 "You need a lasso – buy one in the shop under “Yard”.")); return; }
-            stage = 1; hits = 0; miss = 0; ring = 0; ringV = 1.2f; nerv = 0; trust = 0;
+            stage = 1; hits = 0; miss = 0; ring = 0; ringV = 1.2f; stress = 0; trust = 0;
             msg = Localization.Pick("Wirf das Lasso, wenn der Ring im grünen Bereich ist! (Leertaste)",
                 "Throw the lasso when the ring is in the green zone! (Space)");
-            msgT = 99;
-            gameStart = Environment.TickCount / 1000.0;
             var mo = g.HomeMon();
             // Centers the scaled window inside the work area.
             win.Present(mo.Work.Left + (mo.Work.Width - W * g.UiScale) / 2,
@@ -166,7 +162,7 @@ namespace Maneside
                                            : Localization.Pick("Daneben!", "Missed!"); }
             // A throw adds either a hit or a miss, never both, so only one of these two
             // transitions can fire on a given throw.
-            if (hits >= 3) { stage = 2; trust = 0.1f; nerv = 0.3f; earT = 0; }
+            if (hits >= 3) { stage = 2; trust = 0.1f; stress = 0.3f; earT = 0; }
             if (miss >= 3) stage = 4;
         }
 
@@ -180,12 +176,12 @@ namespace Maneside
                 earT -= dt;
                 // The ears are re-rolled every 1.2–2.7 s and point forward with probability 0.55.
                 if (earT <= 0) { ears = g.Rnd.NextDouble() < 0.55 ? 1 : 0; earT = 1.2f + (float)g.Rnd.NextDouble() * 1.5f; }
-                nerv = Math.Max(0, nerv - dt * 0.04f);
+                stress = Math.Max(0, stress - dt * 0.04f);
                 talk = Math.Max(0, talk - dt);
-                // A 3-second talk adds about 0.15 trust and lowers nerv by 0.12 per second on top
+                // A 3-second talk adds about 0.15 trust and lowers stress by 0.12 per second on top
                 // of the normal decay.
-                if (talk > 0) { trust = Math.Min(1f, trust + dt * 0.05f); nerv = Math.Max(0, nerv - dt * 0.12f); }
-                if (nerv >= 1f) { stage = 4; msg = Localization.Pick("Zu viel Aufregung – das Pferd ist geflohen.", "Too much stress – the horse ran away."); }
+                if (talk > 0) { trust = Math.Min(1f, trust + dt * 0.05f); stress = Math.Max(0, stress - dt * 0.12f); }
+                if (stress >= 1f) { stage = 4; msg = Localization.Pick("Zu viel Aufregung – das Pferd ist geflohen.", "Too much stress – the horse ran away."); }
                 // Once stage is 3, this branch is skipped, so Tame is called a single time.
                 if (trust >= 1f) { stage = 3; Tame(); }
             }
@@ -249,7 +245,7 @@ namespace Maneside
             {
                 u.Bar(10, 96, 140, trust, Palette.Pink, null, "heart");
                 Font.Draw(p, Localization.Pick("Vertrauen", "Trust"), 10, 106, Palette.Muted, 1, false, 0);
-                u.Bar(10, 120, 140, nerv, Palette.Red, null, "x");
+                u.Bar(10, 120, 140, stress, Palette.Red, null, "x");
                 Font.Draw(p, Localization.Pick("Aufregung", "Stress"), 10, 130, Palette.Muted, 1, false, 0);
                 Font.Draw(p, ears > 0.5f ? Localization.Pick("Ohren nach vorne – jetzt!", "Ears forward – now!")
                                          : Localization.Pick("Ohren angelegt – warte …", "Ears pinned – wait …"),
@@ -259,10 +255,10 @@ namespace Maneside
                 // from 0.1 it takes five feeds (0.98, then clamped at 1), not counting talk.
                 if (u.Button(10, 146, 92, 24, Localization.Pick("Zucker (" + sugar + ")", "Sugar (" + sugar + ")"), Palette.White, sugar >= 3, "sugar", false))
                 {
-                    // Feeding while the ears are pinned adds 0.35 nerv, and Tick turns nerv ≥ 1
+                    // Feeding while the ears are pinned adds 0.35 stress, and Tick turns stress ≥ 1
                     // into a flight.
                     if (ears > 0.5f) { trust = Math.Min(1, trust + 0.22f); msg = Localization.Pick("Es nimmt den Zucker vorsichtig.", "It carefully takes the sugar."); }
-                    else { nerv += 0.35f; msg = Localization.Pick("Es erschrickt!", "It startles!"); }
+                    else { stress += 0.35f; msg = Localization.Pick("Es erschrickt!", "It startles!"); }
                 }
                 // Disabled while a talk is still running, so talks cannot overlap.
                 if (u.Button(106, 146, 92, 24, Localization.Pick("Ruhig reden", "Talk softly"), Palette.Teal, talk <= 0, null, false))
