@@ -11,7 +11,7 @@ namespace Maneside
     {
         public uint Body = 0xFFA5532Bu, Mane = 0xFF8A3F1Eu, Points = 0xFFA5532Bu,
                     Eye = 0xFF2A1D18u, Muzzle = 0xFF3A2C2Au;
-        public bool Dun, Sooty, Roan, Tob, Feather;
+        public bool Dun, Sooty, Roan, Tobiano, Feather;
         public int Sabino, Face;
         public float Grey;
         public string LegPattern = "none";
@@ -34,7 +34,7 @@ namespace Maneside
             double n(string k, double def) => d.TryGetValue(k, out var v) && v != null && !(v is string) && !(v is bool) ? Convert.ToDouble(v) : def;
             l.Body = c("body", l.Body); l.Mane = c("mane", l.Mane); l.Points = c("points", l.Points);
             l.Eye = c("eye", l.Eye); l.Muzzle = c("muzzle", l.Muzzle);
-            l.Dun = b("dun"); l.Sooty = b("sooty"); l.Roan = b("roan"); l.Tob = b("tob"); l.Feather = b("feather");
+            l.Dun = b("dun"); l.Sooty = b("sooty"); l.Roan = b("roan"); l.Tobiano = b("tob"); l.Feather = b("feather");
             l.Sabino = (int)n("sab", 0); l.Face = (int)n("face", 0); l.Grey = (float)n("grey", 0);
             if (d.TryGetValue("lp", out var lp) && lp is string ls) l.LegPattern = ls;
             if (d.TryGetValue("type", out var ty) && ty is string ts) l.Type = ts;

@@ -922,7 +922,7 @@ namespace Maneside
                 float jitter = (H01(px, py, lk.Seed + i) - 0.5f) * 0.06f;
                 if (t > thr + jitter) c = Col.Hex("EFEBE4");
                 if (lk.Feather && t > 0.82f) c = Col.Mix(c, lv > 0 ? Col.Hex("F2EEE8") : lk.Mane, 0.55f);
-                if (lk.Tob && t > 0.55f + i * 0.07f) c = Col.Hex("EFEBE4");
+                if (lk.Tobiano && t > 0.55f + i * 0.07f) c = Col.Hex("EFEBE4");
                 // Leg tack covers t from 0.56 to 0.88 (0.9 for bells). Bells only place gold
                 // pixels on a checkerboard above t 0.82 and otherwise leave the leg colour. Other
                 // leg tack is solid, except wraps, whose even rows are lighter.
@@ -963,7 +963,7 @@ namespace Maneside
             // sabino white rising from below
             if (lk.Sabino > 0 && rg != PartKind.Head) { float n = Noise(px * 0.35f, py * 0.35f, lk.Seed + 3); if (ny + n * 0.35f > (lk.Sabino == 2 ? 0.55f : 0.85f)) c = 0xFFF1EDE6; }
             // tobiano
-            if (lk.Tob && rg != PartKind.Head)
+            if (lk.Tobiano && rg != PartKind.Head)
             {
                 // Tobiano noise uses rig coordinates divided by Scale, so patches keep their place
                 // on the body at every growth stage. The threshold favours white near nx ≈ −0.15

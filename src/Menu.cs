@@ -373,10 +373,10 @@ namespace Maneside
             {
                 var lk = new Look { Seed = 7 + i * 13 };
                 // Horse 1 grazes with a pale mane. Horse 2 walks with a dark coat, leg values and
-                // Tob set, and is drawn at age 1.2 instead of 6; horse 0 stands with default
+                // Tobiano set, and is drawn at age 1.2 instead of 6; horse 0 stands with default
                 // looks.
                 if (i == 1) { lk.Body = Col.Hex("D9A85A"); lk.Mane = Col.Hex("F3E8CF"); lk.Points = lk.Body; lk.Face = 2; }
-                if (i == 2) { lk.Body = Col.Hex("24201F"); lk.Mane = Col.Hex("141111"); lk.Points = lk.Body; lk.Tob = true; lk.Legs = new[] { 1, 2, 1, 2 }; }
+                if (i == 2) { lk.Body = Col.Hex("24201F"); lk.Mane = Col.Hex("141111"); lk.Points = lk.Body; lk.Tobiano = true; lk.Legs = new[] { 1, 2, 1, 2 }; }
                 var spr = HorseArt.Draw(lk, null, i == 1 ? Anim.Graze : (i == 0 ? Anim.Stand : Anim.Walk), tt + i, i == 2 ? 1.2f : 6f, i == 2);
                 p.Draw(spr, 40 + i * 190 - (i == 2 ? 20 : 0), 150 + (i == 1 ? -4 : 0));
             }
