@@ -54,7 +54,7 @@ namespace Maneside
         /// The window is 140×112 art pixels times the scale; Update runs first so Data, Look and
         /// Tack exist before the first Render.
         /// </summary>
-        public Actor(Dictionary<string, object> d, int s, Random r) { rnd = r; Scale = s; Update(d); Win = new LayerWindow(140 * s, 112 * s, false, false, false) { Cursor = LayerWindow.Hand }; }
+        public Actor(Dictionary<string, object> d, int s, Random r) { rnd = r; Scale = s; Update(d); Win = new LayerWindow(HorseArt.CanvasWidth * s, HorseArt.CanvasHeight * s, false, false, false) { Cursor = LayerWindow.Hand }; }
         public string Name => JsonReader.GetString(Data, "name");
         public Dictionary<string, object> Needs => JsonReader.GetDictionary(Data, "needs");
         /// <summary>
@@ -109,7 +109,7 @@ namespace Maneside
             if (s == Scale) return;
             Scale = s;
             // Cached frames are kept because they are stored at art size.
-            Win.Resize(140 * s, 112 * s);
+            Win.Resize(HorseArt.CanvasWidth * s, HorseArt.CanvasHeight * s);
         }
 
         /// <summary>Weighted idle behaviour.</summary>
@@ -242,22 +242,22 @@ namespace Maneside
                 if (Hover || Guest || Wild)
                 {
                     // Labels are centred on art x 68, the horse's centre.
-                    int w = Font.Width(nm, 1) + 6; int bx = 68 - w / 2;
+                    int w = Font.Width(nm, 1) + 6; int bx = HorseArt.OriginX - w / 2;
                     draw.RoundRect(bx, 2, w, 13, 3, Palette.Ink); draw.RoundRect(bx + 1, 3, w - 2, 11, 2, Wild ? Palette.Red : Guest ? Palette.Teal : Palette.Paper);
                     Font.Draw(draw, nm, bx + 3, 4, Wild || Guest ? Palette.White : Palette.Ink);
                 }
                 // The heart rises 8 px per second as HeartT counts down from 1.5.
-                if (HeartT > 0) { int ry = 18 - (int)((1.5f - HeartT) * 8); Icons.Draw(draw, "heart", 68 + Face * 14 - 6, Math.Max(0, ry - 6)); }
+                if (HeartT > 0) { int ry = 18 - (int)((1.5f - HeartT) * 8); Icons.Draw(draw, "heart", HorseArt.OriginX + Face * 14 - 6, Math.Max(0, ry - 6)); }
                 if (SayT > 0 && Say != null)
                 {
-                    int w = Font.Width(Say, 1) + 8; int bx = 68 - w / 2;
+                    int w = Font.Width(Say, 1) + 8; int bx = HorseArt.OriginX - w / 2;
                     draw.RoundRect(bx, 16, w, 14, 4, Palette.Ink); draw.RoundRect(bx + 1, 17, w - 2, 12, 3, Palette.White);
                     Font.Draw(draw, Say, bx + 4, 19, Palette.Ink);
                 }
             }
             Win.Clear(); Win.Blit(draw, 0, 0, Scale);
             // Art x 68 lands on X, and the feet sit 102 art pixels below the window top.
-            Win.Present((int)X - 68 * Scale, (int)Y - 104 * Scale + 2 * Scale);
+            Win.Present((int)X - HorseArt.OriginX * Scale, (int)Y - HorseArt.GroundY * Scale + 2 * Scale);
             // Only the first show after a hide raises the window to topmost.
             if (!Win.Visible) { Win.Show(); Win.Topmost(); }
         }

@@ -435,7 +435,7 @@ namespace Maneside
             if (thumbs.TryGetValue(key, out cached)) return cached;
             var spr = HorseArt.Draw(Look.From(JsonReader.GetDictionary(h, "look")), Actor.TackFrom(JsonReader.GetDictionary(h, "deco")), a, t, JsonReader.GetFloat(h, "age"), false);
             // Find the opaque bounds of the whole standing horse.
-            int minX = 140, minY = 112, maxX = 0, maxY = 0;
+            int minX = HorseArt.CanvasWidth, minY = HorseArt.CanvasHeight, maxX = 0, maxY = 0;
             for (int y = 0; y < spr.H; y++) for (int x = 0; x < spr.W; x++)
                     if (spr.D[y * spr.W + x] >> 24 != 0) { minX = Math.Min(minX, x); maxX = Math.Max(maxX, x); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y); }
             // bw and bh are the size of the opaque box, counting both edges.
