@@ -215,19 +215,19 @@ namespace Maneside
             if (hide) { Win.Hide(); return; }
             // Still poses use 6 frames per second of animation time and other poses use 12.
             bool still = Pose == Anim.Stand || Pose == Anim.Graze || Pose == Anim.Lie || Pose == Anim.SleepLie || Pose == Anim.SleepStand;
-            int N = still ? 6 : 12;
+            int fps = still ? 6 : 12;
             // This is the wrap period in seconds: about 1.11 for walk, 0.67 for trot, 0.5 for
             // gallop, 8 for stand and graze, and 6 for other still poses. A value of 100 marks
             // one-shot actions that never wrap.
             var per = Pose == Anim.Walk ? 1 / 0.9f : Pose == Anim.Trot ? 1 / 1.5f : Pose == Anim.Gallop ? 1 / 2.0f : Pose == Anim.Stand || Pose == Anim.Graze ? 8f : still ? 6f : 100f;
             // For example, a walk at AnimTime 1.5 wraps to about 0.39 and gives frame 4, phase
             // 4/12.
-            int f = (int)((per < 99 ? AnimTime % per : AnimTime) * N);
+            int f = (int)((per < 99 ? AnimTime % per : AnimTime) * fps);
             bool loop = per >= 99;
             var key = (Pose, f, Face < 0, Hover);
             if (!cache.TryGetValue(key, out var px))
             {
-                px = HorseArt.Draw(Look, Tack, Pose, f / (float)N, Age, Face < 0);
+                px = HorseArt.Draw(Look, Tack, Pose, f / (float)fps, Age, Face < 0);
                 // One-shot frames are never cached, and the cache is emptied once it passes 220
                 // entries.
                 if (!loop) { if (cache.Count > 220) cache.Clear(); cache[key] = px; }

@@ -296,8 +296,8 @@ namespace Maneside
                 if (c != '\t' && ink)
                 {
                     var g = Get(c);
-                    Glyph1(p, g, cx, y, col, scale);
-                    if (bold) Glyph1(p, g, cx + scale, y, col, scale);
+                    DrawGlyph(p, g, cx, y, col, scale);
+                    if (bold) DrawGlyph(p, g, cx + scale, y, col, scale);
                 }
                 end = cx + (Advance(c, bold) - 1) * scale;
                 cx += Advance(c, bold) * scale;
@@ -305,7 +305,7 @@ namespace Maneside
             return end;
         }
 
-        private static void Glyph1(Pixmap p, Glyph g, int x, int y, uint col, int scale)
+        private static void DrawGlyph(Pixmap p, Glyph g, int x, int y, uint col, int scale)
         {
             for (int r = 0; r < g.Rows.Length; r++)
             {

@@ -84,7 +84,7 @@ namespace Maneside
         }
 
         static readonly string Test = Environment.GetEnvironmentVariable("MANESIDE_TEST");
-        private int testI = -1;
+        private int lastTestStep = -1;
 
         /// <summary>
         /// Menu (tab, sub-tab) pairs visited one per test step, in this order.
@@ -336,8 +336,8 @@ namespace Maneside
             // and the step after that quits.
             int step = (int)(now / 2.5);
             // Each step acts only once, on the first tick that reaches it.
-            if (step == testI) return;
-            testI = step;
+            if (step == lastTestStep) return;
+            lastTestStep = step;
 
             if (step == 1)
             {
